@@ -63,7 +63,7 @@ namespace VALRETRA.Common.Helpers
         /// Copies the stream from its current position to the end in 16 KB chunks. The stream is
         /// neither rewound nor disposed here.
         /// </summary>
-        public static byte[] ReadFully(System.IO.Stream input)
+        public static byte[] ReadFully(this System.IO.Stream input)
         {
             byte[] buffer = new byte[16 * 1024];
             using (System.IO.MemoryStream ms = new System.IO.MemoryStream())

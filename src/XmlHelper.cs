@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using LanDocs.BusinessObjects.Interfaces;
 using LanDocs.Common.Client.ApiInterfaces;
-using LanDocs.Common.Client.Interfaces;
 using LanDocs.Common.Exchange.Enums;
 using LanDocs.Common.Exchange.Filters.Abonent;
 using LanDocs.Common.Exchange.Script.Common;

@@ -6,7 +6,6 @@ using LanDocs.Common.Interfaces;
 using LanDocs.Common.Interfaces.CommonTypes;
 using LanDocs.Common.Objects;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.CommonObjects.Interfaces;
 using LanDocs.CommonTypes.ServerTypes;
 using LanDocs.Repository;
 using LanDocs.Repository.Interfaces;

@@ -1,14 +1,9 @@
-using Ardi;
 using VALRETRA.Common.Helpers.DORRENOR;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.Client.Core;
 using LanDocs.Common.Client.ApiInterfaces;
-using LanDocs.Common.Exchange.Logging;
 using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.Common.Exchange.Script.Common.Filters;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
-using LanDocs.Common.Exchange.Services;
-using LanDocs.Common.Exchange.Shell;
 using LanDocs.Common.Interfaces.CommonTypes;
 using LanDocs.Common.Objects;
 using LanDocs.CommonTypes;

@@ -1,7 +1,3 @@
-using CollaborationExecutors.Common.Helpers.GovernmentDeclarations;
-using VALRETRA.Common.Exchange;
-using VALRETRA.Common.Exchange.Helpers;
-using VALRETRA.Common.Exchange.Import;
 using VALRETRA.Common.Helpers.DORRENOR;
 using LanDocs.BusinessObjects.Interfaces;
 using LanDocs.Common.Client.ApiInterfaces;
@@ -13,7 +9,6 @@ using LanDocs.Common.Interfaces.CommonTypes;
 using LanDocs.Common.Interfaces.CommonTypes.Batches;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
 using LanDocs.Common.Objects;
-using LanDocs.Common.PacketExecutors.Import;
 using LanDocs.CommonTypes;
 using LanDocs.CommonTypes.ServerTypes;
 using LanDocs.Repository;

@@ -1,14 +1,10 @@
-using VALRETRA.Common.Objects.Link;
-using VALRETRA.Common.Objects.Messaging;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.BusinessObjects.Interfaces.Queries;
 using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.Common.Exchange.Script.Common.Filters;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
 using LanDocs.Common.Interfaces.CommonTypes.Batches;
 using LanDocs.Common.Interfaces.CommonTypes.MuitiStream;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
-using NLog;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,17 +2,13 @@ using LanDocs.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LanDocs.Common.Exchange.Object_Model;
 using LanDocs.Common.Exchange.Script.Common;
-using LanDocs.Common.Exchange.Script.Common.Objects.Formats.ValueConverters;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
 using LanDocs.Common.Exchange.Script.Common.Filters;
 using LanDocs.Common.Interfaces.CommonTypes;
 using LanDocs.Common.Interfaces.CommonTypes.Batches;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
-using LanDocs.Common.Interfaces.Extensions.Operations;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.CommonTypes.Utils;
 
 namespace VALRETRA.Common.Helpers.Import
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.Common.Exchange.Object_Model;
 using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.Common.Exchange.Script.Common.Filters;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
@@ -10,10 +9,8 @@ using LanDocs.Common.Interfaces;
 using LanDocs.Common.Interfaces.CommonTypes;
 using LanDocs.Common.Interfaces.CommonTypes.Batches;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
-using LanDocs.Common.Interfaces.Extensions.Operations;
 using LanDocs.CommonTypes;
 using LanDocs.CommonTypes.ServerTypes;
-using LanDocs.CommonTypes.Utils;
 using LanDocs.Common;
 
 namespace VALRETRA.Common.Helpers.Import

@@ -1,10 +1,8 @@
 using LanDocs.BusinessObjects.Interfaces;
 using LanDocs.Common.Interfaces.CommonTypes.Batches;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
-using VALRETRA.Common.Interfaces.Interops;
 using LanDocs.CommonTypes.ServerTypes;
 using LanDocs.Common.Exchange.Script.Common;
-using VALRETRA.Common.Exchange.Script.Interfaces.Common;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -4,7 +4,6 @@ using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.Common.Exchange.Script.Executor.Base;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
 using LanDocs.Common.Exchange.Script.Executor.Import;
-using VALRETRA.Common.Exchange.Script.Interfaces.Common;
 using LanDocs.CommonTypes.ServerTypes;
 using System;
 
@@ -74,7 +73,7 @@ namespace VALRETRA.Common.Helpers.Import
                               + $"{doc.DocumentObject.Attr<string>("RegistrationNumber", true)}"
                               + $" от {doc.DocumentObject.Attr<DateTime>("RegistrationDate", true):dd.MM.yyyy HH:mm:ss}"
                               + $" ({doc.DocumentObject.Attr<string>("JournalName", true)})"
-                              + $"{Environment.NewLine}{senderName}";
+                              + $"{System.Environment.NewLine}{senderName}";
             }
             else
             {
@@ -82,7 +81,7 @@ namespace VALRETRA.Common.Helpers.Import
                 // appended when one is known.
                 if (!string.IsNullOrEmpty(senderName))
                 {
-                    rec.Message += Environment.NewLine + senderName;
+                    rec.Message += System.Environment.NewLine + senderName;
                 }
             }
             // The helper works on its own copy, so the document and tag are written back into the

@@ -1,10 +1,7 @@
-using VALRETRA.Common.Helpers.Utils;
 
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.Common.Client.Interfaces;
 using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.Common.Interfaces.CommonTypes.Batches;
-using LanDocs.Common.Interfaces.CommonTypes.Sqls;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
 using LanDocs.CommonTypes.ServerTypes;
 

@@ -1,7 +1,5 @@
-using VALRETRA.Common.Helpers.Utils;
 
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.Common.Client.Interfaces;
 using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
 using LanDocs.Common.Exchange.Script.Common.Filters;
@@ -14,7 +12,6 @@ using System.Linq;
 using LanDocs.CommonTypes.ServerTypes;
 using LanDocs.Repository;
 
-using LanDocs.Common.Interfaces.CommonTypes.Sqls;
 using LanDocs.Common.Interfaces.CommonTypes.Utils;
 
 using System.Collections.Immutable;

@@ -4,7 +4,6 @@ using System.Linq;
 using VALRETRA.Common.Helpers.DORRENOR;
 using VALRETRA.Common.Helpers.Import.VocabularyStrategy.Interfaces;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.CommonTypes.ClientTypes;
 using LanDocs.Common.Exchange.Script.Common;
 using LanDocs.CommonTypes.ServerTypes;
 

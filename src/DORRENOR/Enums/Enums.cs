@@ -63,6 +63,17 @@ namespace VALRETRA.Common.Helpers.DORRENOR.Enums
         /// </summary>
         DPO = 2,
     }
+
+    /// <summary>
+    /// Режим обработки выгрузки/загрузки документов делопроизводства
+    /// </summary>
+    public enum SheafDocsImportExportMode
+    {
+        /// <summary>
+        /// Карточки и файлы
+        /// </summary>
+        CardsAndFiles = 1,
+    }
 }
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using VALRETRA.Common.Helpers.Import.VocabularyStrategy.Interfaces;
 using LanDocs.BusinessObjects.Interfaces;
-using LanDocs.CommonTypes.ClientTypes;
 using LanDocs.CommonTypes.ServerTypes;
 using LanDocs.Common.Exchange.Script.Common;
 

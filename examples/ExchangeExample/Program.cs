@@ -1,0 +1,41 @@
+// The exchange host's part of an import, run on the LanDocs stand-in: load the installation, open the incoming
+// packet, register its document card (with its file) and its mail, then print what was created and the log.
+using LanDocs.Common.Exchange.DataContracts;
+using LanDocs.Common.Exchange.Script.Common.Filters;
+using LanDocs.Common.Exchange.Script.Executor.Import;
+using LanDocs.Common.Objects;
+using LanDocs.StandIn;
+using VALRETRA.Common.Helpers.Import;
+
+var data = Path.Combine(AppContext.BaseDirectory, "data");
+var server = LanDocsServer.Load(Path.Combine(data, "database.xml"));
+var log = new StringWriter();
+var sender = new AbonentData { Uid = Guid.NewGuid(), Info = new AbonentInfo { Description = "Министерство N", IsMain = true } };
+var exchange = new ExchangeData { Current = new AbonentData { Uid = Guid.NewGuid(), Info = new AbonentInfo { Description = "Ведомство M" } } };
+exchange.Abonents.Add(sender);
+var executor = new ImportPacketExecutor(server, new TextLog(log), exchange);
+
+var descr = DescriptionHelper.Load(server, Path.Combine(data, "incoming"));
+var packetData = new ExchangePacketAbonentData
+{
+    Document = descr.Document, Files = descr.Files, Tag = "Outgoing docs", PacketUid = Guid.NewGuid(), Sender = sender,
+};
+
+var documentObject = descr.GetObjects(ObjectFilter.ByEntityName("DOCUMENT_100")).Single();
+var helper = new ImportHelper(executor, descr, packetData, documentObject);
+var document = new Document(documentObject, executor, helper);
+document.Register();
+document.AddOperations();
+helper.RegisterMail(descr.GetObjects(ObjectFilter.ByEntityName("INSTRUCTION")).Single());
+
+var card = document.DocumentObject;
+Console.WriteLine($"Карточка: ID {document.Id}, {card.Entity.Name}, рег. № {card.Attr<string>("RegistrationNumber")} от {card.Attr<DateTime>("RegistrationDate"):dd.MM.yyyy}");
+Console.WriteLine($"Журнал регистрации: {card.Attr<string>("JournalName")} (ID {card.Attr<long>("JournalID")})");
+Console.WriteLine($"Исходящий № отправителя: {card.Attr<string>("NOutDoc")}");
+foreach (var file in card.Files)
+    Console.WriteLine($"Файл: {file.Attr<string>("Name")} (ID {file.ID}, {server.Find(file.ID).Content.Length} байт)");
+foreach (var mail in server.Rows("INSTRUCTION"))
+    Console.WriteLine($"Сообщение: ID {mail.Id}, приложен документ {mail.Get("ATTACHEDDOCUMENT")}, текст \"{mail.Get("Text")}\"");
+Console.WriteLine();
+Console.WriteLine("Журнал:");
+Console.Write(log);
