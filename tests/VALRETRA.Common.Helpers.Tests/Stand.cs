@@ -62,13 +62,23 @@ public sealed class Stand
 
     public IEnumerable<Row> Rows(string entity) => Server.Rows(entity);
 
-    public static ExchangeObject Object(string entity, Guid uid, object fields = null, object references = null) => new()
+    public static ExchangeObject Object(string entity, Guid uid, object fields, params ExchangeObjectReferenceField[] references) => new()
     {
-        EntityName = entity, Uid = uid,
-        Fields = Pairs(fields).Select(p => new ExchangeObjectField { Name = p.Key, Value = p.Value, OwnerEntityName = entity }).ToList(),
-        References = Pairs(references).Select(p => new ExchangeObjectReferenceField { Name = p.Key, Value = p.Value, OwnerEntityName = entity }).ToList(),
+        EntityName = entity, Uid = uid, References = references.ToList(),
+        Fields = (fields?.GetType().GetProperties() ?? Array.Empty<System.Reflection.PropertyInfo>())
+            .Select(p => new ExchangeObjectField { Name = p.Name, Value = p.GetValue(fields)?.ToString(), OwnerEntityName = entity }).ToList(),
     };
 
-    private static IEnumerable<KeyValuePair<string, object>> Pairs(object values) =>
-        values?.GetType().GetProperties().Select(p => new KeyValuePair<string, object>(p.Name, p.GetValue(values))) ?? Enumerable.Empty<KeyValuePair<string, object>>();
+    public static ExchangeObjectReferenceField Ref(string name, string entity, object value) =>
+        new() { Name = name, EntityName = entity, Value = value?.ToString() };
+
+    /// <summary>Adds a content file to the packet, bound to the object.</summary>
+    public Guid AddContent(string name, string text, Guid? objectUid = null)
+    {
+        var uid = Packet.AddContent(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text)));
+        Packet.SetContentName(uid, name);
+        if (objectUid != null)
+            Packet.MapObjectToContent(objectUid.Value, uid);
+        return uid;
+    }
 }
