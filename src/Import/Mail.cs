@@ -44,7 +44,7 @@ namespace VALRETRA.Common.Helpers.Import
                     CurrentObject.Attr<System.DateTime>("LastEditDateTime", Log))
                 {
                     Log.Info($"Сообщение {CurrentObject} уже есть в LanDocs. Обновляем");
-                    ops.Add(GetUpdateOperation(++batchId, objId));
+                    ops.TryAdd(GetUpdateOperation(++batchId, objId));
                 }
             }
             else
