@@ -2,9 +2,11 @@
 // packet, register its document card (with its file) and its mail, then print what was created and the log.
 using LanDocs.Common.Exchange.DataContracts;
 using LanDocs.Common.Exchange.Script.Common.Filters;
+using LanDocs.Common.Exchange.Script.Executor.Export;
 using LanDocs.Common.Exchange.Script.Executor.Import;
 using LanDocs.Common.Objects;
 using LanDocs.StandIn;
+using VALRETRA.Common.Helpers.Export;
 using VALRETRA.Common.Helpers.Import;
 
 var data = Path.Combine(AppContext.BaseDirectory, "data");
@@ -36,6 +38,19 @@ foreach (var file in card.Files)
     Console.WriteLine($"Файл: {file.Attr<string>("Name")} (ID {file.ID}, {server.Find(file.ID).Content.Length} байт)");
 foreach (var mail in server.Rows("INSTRUCTION"))
     Console.WriteLine($"Сообщение: ID {mail.Id}, приложен документ {mail.Get("ATTACHEDDOCUMENT")}, текст \"{mail.Get("Text")}\"");
+
+// Export: the imported mail with its attached document, written as an outgoing packet folder.
+var exporter = new ExportPacketExecutor(server, new TextLog(log), exchange);
+var outgoing = new DescriptionHelper(server);
+var mailId = server.Rows("INSTRUCTION").Single().Id;
+var mailExport = new VALRETRA.Common.Helpers.Export.Mail(mailId, server, server.Metadata, outgoing, exporter.GetReadOnlyObject, exporter.Logger);
+mailExport.AddBasicsToDescription(helper.Options);
+mailExport.SetAsMainMail();
+new MailDocument(mailExport.GetAttachedDocumentId, server, server.Metadata, outgoing, exporter.GetReadOnlyObject, exporter.Logger).AddToDescription(helper.Options);
+var outgoingFolder = Path.Combine(AppContext.BaseDirectory, "outgoing");
+outgoing.Save(outgoingFolder);
+Console.WriteLine($"Исходящий пакет {outgoingFolder}: {string.Join(", ", outgoing.Objects.Select(o => o.EntityName))}; файлы: {string.Join(", ", Directory.GetFiles(outgoingFolder).Select(Path.GetFileName))}");
+
 Console.WriteLine();
 Console.WriteLine("Журнал:");
 Console.Write(log);

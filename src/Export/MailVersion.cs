@@ -87,9 +87,8 @@ public class MailVersion : AbstractExportObject
         // this version's ID.
         _helper.AddContent(GetActualFileId(), null, null);
         // Links the export record of the actual file to its version under the "VERSION" child
-        // field, matched by this object's Uid. The filter uses _mail.Uid, and _mail is never
-        // assigned in this class.
-        _helper.UpdateObjectChildField("VERSION", Uid, GetActualFileUid(), ObjectFilter.ByUid(_mail.Uid));
+        // field, matched by this object's Uid.
+        _helper.UpdateObjectChildField("VERSION", Uid, GetActualFileUid(), ObjectFilter.ByUid(Uid));
         _helper.AddObjectSign(GetActualFileId(), null, null, null, null, directoryDependent:true);
     }
 

@@ -273,10 +273,12 @@ namespace LanDocs.StandIn
 
         #region Contents
 
+        /// <summary>Adds a file or version to the packet: its object and its content.</summary>
         public void AddContent(long id, object a = null, object b = null)
         {
             var row = Required(id);
             var uid = UidOf(row);
+            AddRow(row, null, null, ObjectFlags.None);
             if (Contents.Any(c => c.ObjectUid == uid))
                 return;
             var name = $"{row.Id}.{LanDocsServer.Text(row.Get("Name")) ?? "content"}";

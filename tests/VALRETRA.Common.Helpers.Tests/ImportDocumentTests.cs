@@ -198,8 +198,6 @@ public class ImportDocumentTests
         var s = new Stand();
         s.Set(41, "ImportFilesMode", (int)mode);
         s.PacketData.Tag = tag;
-        s.Packet.Objects.Add(Object("LDMAILVERSION", Guid.NewGuid(), null,
-            Ref("MailID", "INSTRUCTION", MailUid), Ref("VersionID", "VERSION", FileUid)));
         s.ImportDocument();
         Assert.Equal(files, s.Rows("DOCUMENTFILE").Count());
     }

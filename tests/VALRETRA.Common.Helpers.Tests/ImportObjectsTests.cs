@@ -37,7 +37,6 @@ public class ImportObjectsTests
         s.Packet.Objects.Add(Mail(parent));
         var main = s.Obj(Guid.Parse(MailUid));
         main.References.Add(Ref("ParentID", "INSTRUCTION", parent));
-        s.Packet.Objects.Add(Object("LDMAILVERSION", Guid.NewGuid(), null, Ref("MailID", "INSTRUCTION", MailUid), Ref("VersionID", "VERSION", FileUid)));
 
         helper.RegisterMail(main);
 
