@@ -79,7 +79,7 @@ namespace VALRETRA.Common.Helpers
             }
             else
             {
-                var notification = communication.Items.OfType<messageNotification>().FirstOrDefault() ??
+                var notification = communication.Items?.OfType<messageNotification>().FirstOrDefault() ??
                                    throw new ArgumentException("В пакете МЭДО22 не найдено уведомление");
                 switch (notification.type)
                 {
@@ -414,7 +414,7 @@ namespace VALRETRA.Common.Helpers
                     },
                     new ExchangeObjectField
                     {
-                        Name = "OrgReceiver", Value = refusedItem.foundation.organization,
+                        Name = "OrgReceiver", Value = refusedItem.foundation.organization?.Value,
                         OwnerEntityName = journalEntity.Name,
                     },
                     new ExchangeObjectField

@@ -6,6 +6,7 @@ using LanDocs.Common.Exchange.Script.Executor.Export;
 using LanDocs.Common.Exchange.Script.Executor.Import;
 using LanDocs.Common.Objects;
 using LanDocs.StandIn;
+using VALRETRA.Common.Helpers;
 using VALRETRA.Common.Helpers.Export;
 using VALRETRA.Common.Helpers.Import;
 
@@ -50,6 +51,11 @@ new MailDocument(mailExport.GetAttachedDocumentId, server, server.Metadata, outg
 var outgoingFolder = Path.Combine(AppContext.BaseDirectory, "outgoing");
 outgoing.Save(outgoingFolder);
 Console.WriteLine($"Исходящий пакет {outgoingFolder}: {string.Join(", ", outgoing.Objects.Select(o => o.EntityName))}; файлы: {string.Join(", ", Directory.GetFiles(outgoingFolder).Select(Path.GetFileName))}");
+
+// MEDO 2.2: the same outgoing packet converted to a MEDO 2.2 document.
+var medo = new XmlHelper(exporter).Ld3ToMedo22Document(new ExchangePacketAbonentData { Document = outgoing.Document, Sender = exchange.Current });
+Console.WriteLine("МЭДО 2.2:");
+Console.WriteLine(medo);
 
 Console.WriteLine();
 Console.WriteLine("Журнал:");

@@ -56,6 +56,12 @@ namespace LanDocs.StandIn
         public AbonentInfoResult GetCurrentAbonent() => Result(Current ?? throw new InvalidOperationException("Текущий абонент не задан"));
     }
 
+    /// <summary>The transport envelope of an incoming packet: who sent it.</summary>
+    public sealed class Envelope : IEnvelopeHelper
+    {
+        public EnvelopeSender Sender { get; init; }
+    }
+
     public abstract class ExchangeHost : IExchangeScriptHost, IJournals
     {
         protected ExchangeHost(LanDocsServer server, ILog logger, IExchangeData exchangeService)

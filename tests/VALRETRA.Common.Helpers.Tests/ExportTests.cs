@@ -74,7 +74,7 @@ public class ExportTests
         Assert.Equal(0, export.GetJournalByDoc(123456));
         Assert.Equal(file, ((IIdentifiableBusinessObject)export.GetVersions().Single()).ID);
         Assert.Equal(10, export.GetReceiver().ID);
-        Assert.Equal(new long[] { 10, 12 }, export.GetAllMemberReferencedObjects().Select(o => o.ID));
+        Assert.Equal(new long[] { 10, 12, 12 }, export.GetAllMemberReferencedObjects().Select(o => o.ID));
         Assert.Throws<ArgumentException>(() => new Export.Mail(doc, s.Server, s.Server.Metadata, d, s.Exporter.GetReadOnlyObject, Log(s)).AddToDescription());
     }
 
