@@ -18,10 +18,7 @@ public class ExportTests
     private static (Stand s, long doc, long file, long mail) Imported()
     {
         var s = new Stand();
-        var helper = s.Helper();
-        var document = new Document(s.Obj("DOCUMENT_100"), s.Importer, helper);
-        document.Register();
-        helper.RegisterMail(s.Obj(Guid.Parse(MailUid)));
+        var document = s.ImportDocumentAndMail();
         return (s, document.Id, s.Rows("DOCUMENTFILE").Single().Id, s.Server.FindByUid("INSTRUCTION", Guid.Parse(MailUid)).Id);
     }
 

@@ -80,7 +80,7 @@ public class ImportObjectsTests
 
         new Mail(Mail(uid, state: Sent, edited: "2024-05-16T09:00:00"), s.Helper()).Register();
         Assert.Equal(142L, row.Get("INSTRUCTIONSTATE"));
-        Assert.Single(s.Rows("INSTRUCTION").Where(r => LanDocsServer.Same(r.Get("UID"), uid)));
+        Assert.Single(s.Rows("INSTRUCTION"), r => LanDocsServer.Same(r.Get("UID"), uid));
     }
 
     [Fact]

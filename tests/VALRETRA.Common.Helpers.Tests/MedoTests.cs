@@ -147,10 +147,7 @@ public class MedoTests
     private static (Stand, ExchangePacketAbonentData, long doc) ExportedMail()
     {
         var s = new Stand();
-        var helper = s.Helper();
-        var document = new Document(s.Obj("DOCUMENT_100"), s.Importer, helper);
-        document.Register();
-        helper.RegisterMail(s.Obj(Guid.Parse(MailUid)));
+        var document = s.ImportDocumentAndMail();
         var d = new DescriptionHelper(s.Server);
         var mail = new Export.Mail(s.Server.FindByUid("INSTRUCTION", Guid.Parse(MailUid)).Id, s.Server, s.Server.Metadata, d, s.Exporter.GetReadOnlyObject, s.Exporter.Logger);
         mail.AddToDescription();

@@ -55,6 +55,16 @@ public sealed class Stand
         return document;
     }
 
+    /// <summary>Imports the packet's document card (with its file) and then its mail.</summary>
+    public Document ImportDocumentAndMail()
+    {
+        var helper = Helper();
+        var document = new Document(Obj("DOCUMENT_100"), Importer, helper);
+        document.Register();
+        helper.RegisterMail(Obj(Guid.Parse(MailUid)));
+        return document;
+    }
+
     public void Set(long id, string attribute, object value) => Server.Update(Server.Find(id), new Dictionary<string, object> { { attribute, value } });
 
     public long Add(string entity, params (string Name, object Value)[] values) =>
