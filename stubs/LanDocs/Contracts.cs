@@ -180,9 +180,7 @@ namespace LanDocs.Common.Exchange.Enums
 {
     public enum PacketKind
     {
-        IncomingDocs,
         OutgoingDocs,
-        Receipt,
     }
 
     public enum ReceiptType

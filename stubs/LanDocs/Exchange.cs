@@ -197,7 +197,6 @@ namespace LanDocs.Common.Interfaces.CommonTypes.Batches
 {
     public enum VersionOption
     {
-        Analyze,
         NoAnalyze,
     }
 

@@ -173,8 +173,6 @@ namespace LanDocs.CommonTypes.ServerTypes
 
     public enum ChildLoadMode
     {
-        None,
-        Full,
     }
 
     public enum GetListOptions
