@@ -101,9 +101,11 @@ namespace LanDocs.StandIn
             }
         }
 
-        public IFileList Files => new ObjectList(_server, () => GetManyChild("FILES") ?? new List<long>());
+        public IFileList Files => Children("FILES");
         public IIdentifiableObject Journal => GetReference("JournalID");
-        public IObjectList List(string childName) => new ObjectList(_server, () => GetManyChild(childName) ?? new List<long>());
+        public IObjectList List(string childName) => Children(childName);
+
+        private ObjectList Children(string childName) => new(_server, () => GetManyChild(childName) ?? new List<long>());
 
         IObjectList IObjectListContainer.this[string name] => GetManyChild(name) == null ? null : List(name);
 

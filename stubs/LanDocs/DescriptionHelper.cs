@@ -126,8 +126,6 @@ namespace LanDocs.StandIn
         public List<ExchangeObject> GetObjects(params ObjectFilter[] filters) =>
             Objects.Where(o => filters.All(f => f.IsMatch(o))).ToList();
 
-        private IEnumerable<ExchangeObject> Matching(ObjectFilter[] filters) => GetObjects(filters);
-
         public void AddObject(ExchangeObject obj) => Objects.Add(obj);
 
         /// <summary>UID of a row; rows of entities without a UID get one made from their ID.</summary>
@@ -200,7 +198,7 @@ namespace LanDocs.StandIn
 
         public void AddObjectField(IEnumerable<ExchangeObjectField> fields, params ObjectFilter[] filters)
         {
-            foreach (var obj in Matching(filters))
+            foreach (var obj in GetObjects(filters))
                 foreach (var field in fields)
                 {
                     obj.Fields.RemoveAll(f => f.Name == field.Name);
@@ -210,13 +208,13 @@ namespace LanDocs.StandIn
 
         public void AddObjectChildField(IEnumerable<ExchangeObjectSimpleField> fields, params ObjectFilter[] filters)
         {
-            foreach (var obj in Matching(filters))
+            foreach (var obj in GetObjects(filters))
                 obj.Childs.AddRange(fields.Select(f => new ExchangeObjectSimpleField(f)));
         }
 
         public void UpdateObjectChildField(string childName, Guid oldValue, Guid newValue, params ObjectFilter[] filters)
         {
-            foreach (var obj in Matching(filters))
+            foreach (var obj in GetObjects(filters))
             {
                 var child = obj.Childs.FirstOrDefault(c => c.Name == childName && LanDocsServer.Same(c.Value, oldValue));
                 if (child != null)
@@ -228,13 +226,13 @@ namespace LanDocs.StandIn
 
         public void RemoveObjectField(string fieldName, params ObjectFilter[] filters)
         {
-            foreach (var obj in Matching(filters))
+            foreach (var obj in GetObjects(filters))
                 obj.Fields.RemoveAll(f => f.Name == fieldName);
         }
 
         public void RemoveObjectReferenceField(string fieldName, params ObjectFilter[] filters)
         {
-            foreach (var obj in Matching(filters))
+            foreach (var obj in GetObjects(filters))
                 obj.References.RemoveAll(f => f.Name == fieldName);
         }
 

@@ -81,7 +81,7 @@ namespace LanDocs.StandIn
         public IJournals Journals => this;
 
         IJournal IJournals.this[long id] =>
-            Server.Find(id) is { } row && (row.Entity.Name == "ABSTRACTJOURNAL" || row.Entity.IsSuccessorOf("ABSTRACTJOURNAL"))
+            Server.Find(id) is { } row && Server.Entity("ABSTRACTJOURNAL").Covers(row.Entity)
                 ? new BusinessObject(Server, row.Entity, id)
                 : throw new KeyNotFoundException($"Журнал {id} не найден");
 

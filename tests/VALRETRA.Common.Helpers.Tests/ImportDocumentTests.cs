@@ -10,7 +10,6 @@ namespace VALRETRA.Common.Helpers.Tests;
 
 public class ImportDocumentTests
 {
-    private static readonly Guid UserUid = Guid.Parse("05000000-0000-0000-0000-000000000012");
 
     [Fact]
     public void ImportHelper_LoadsReceiverDomainJournalAndOptions()

@@ -11,7 +11,6 @@ namespace VALRETRA.Common.Helpers.Tests;
 
 public class ImportObjectsTests
 {
-    private static readonly Guid UserUid = Guid.Parse("05000000-0000-0000-0000-000000000012");
     private const string Order = "07000000-0000-0000-0000-000000000131", Report = "07000000-0000-0000-0000-000000000132";
     private const string Sent = "08000000-0000-0000-0000-000000000141", Done = "08000000-0000-0000-0000-000000000142";
 

@@ -5,7 +5,6 @@ using LanDocs.Common.Exchange.Script.Common.Filters;
 using LanDocs.Common.Exchange.Script.Executor.Interfaces;
 using LanDocs.Common.Objects;
 using LanDocs.StandIn;
-using VALRETRA.Common.Helpers.Import;
 using Xunit;
 using static VALRETRA.Common.Helpers.Tests.Stand;
 

@@ -15,6 +15,7 @@ public sealed class Stand
     public const string DocUid = "0c000000-0000-0000-0000-000000000001";
     public const string FileUid = "0f000000-0000-0000-0000-000000000001";
     public const string MailUid = "0a110000-0000-0000-0000-000000000001";
+    public static readonly Guid UserUid = Guid.Parse("05000000-0000-0000-0000-000000000012");
 
     public Stand()
     {
