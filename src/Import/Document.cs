@@ -174,9 +174,10 @@ namespace VALRETRA.Common.Helpers.Import
                                                 $"Мапинг для журнала отправителя {CurrentObject.References.FirstOrDefault(r => (r.Name.Equals("JournalID") || r.Name.Equals("ContainerID")))} в DORRENOR_VOC_JournalSheaf не существует или не верен");
 
                 var jId = DocumentObject.Attr<long>("JournalID");
+                Id = DocumentObject.ID;
                 var mems = GetUpdatedAttributes(remappedObj, DocumentObject);
-                // When nothing differs, the method returns before any update call. Id then keeps
-                // its earlier value, and the stored card is left untouched.
+                // When nothing differs, the method returns before any update call. Id is then the
+                // stored card's, and the card is left untouched.
                 if (mems == null || !mems.Any())
                     return;
 
@@ -713,6 +714,10 @@ namespace VALRETRA.Common.Helpers.Import
         }
         protected override void RegisterObject()
         {
+            // The card may have been registered under the journal's entity rather than the
+            // packet's, so it is looked up under DOCUMENT as well.
+            if (ID == 0)
+                TryGetObjectIdFromLd("DOCUMENT", NewObjectUid, out _id);
             // A non-zero ID means the card already exists, so it is loaded and the update path is
             // taken.
             if (ID != 0)
@@ -722,6 +727,7 @@ namespace VALRETRA.Common.Helpers.Import
             }
 
             RegisterOnlyDocument(Options.RegJournalId);
+            _id = Id;
         }
 
     }

@@ -193,6 +193,9 @@ namespace VALRETRA.Common.Helpers.Import
                     }
                 }
             }
+            // The file or the version it became is handed on, since a version is not found
+            // under the packet's entity.
+            _id = Id;
         }
 
         /// <summary>

@@ -134,7 +134,7 @@ public class ImportDocumentTests
         var first = s.ImportDocument();
         s.Redeliver();
         var second = s.ImportDocument();
-        Assert.Equal(first.Id, second.DocumentObject.ID);
+        Assert.Equal(first.Id, second.Id);
         Assert.True(second.IsExisted);
         Assert.Single(s.Rows("DOCUMENT"));
         Assert.Single(s.Rows("VERSION"));
@@ -147,6 +147,30 @@ public class ImportDocumentTests
         Assert.Equal("Изменено", s.Server.Find(first.Id).Get("Annotation"));
         Assert.Equal("1", s.Server.Find(first.Id).Get("RegistrationNumber"));
         Assert.Contains("Обновлен документ", s.Log.ToString());
+    }
+
+    [Fact]
+    public void Document_RegisteredUnderTheJournalsCardEntity_IsFoundOnASecondDelivery()
+    {
+        var s = new Stand();
+        s.Server.Insert(s.Server.Entity("CARD"), new Dictionary<string, object> { { "Name", "Письмо" } }, 3229);
+        s.Set(20, "CARD", 3229);
+        s.Add("DORRENOR_LDEXCHANGE_MAPATTR", ("SourceEntityName", "DOCUMENT_3227"), ("DestEntityName", "DOCUMENT_3229"),
+            ("SourceAttribute", "RegistrationNumber"), ("DestAttribute", "NOutDoc"), ("Mode", 1));
+        var ids = new List<long>();
+        for (var delivery = 0; delivery < 2; delivery++)
+        {
+            s.Redeliver();
+            var obj = s.Obj("DOCUMENT_100");
+            obj.EntityName = "DOCUMENT_3227";
+            var helper = new ImportHelper(s.Importer, s.Packet, s.PacketData, obj);
+            new Document(obj, s.Importer, helper).Register();
+            ids.Add(helper.ProceedObjects[Guid.Parse(DocUid)]);
+        }
+        var card = s.Rows("DOCUMENT").Single();
+        Assert.Equal("DOCUMENT_3229", card.Entity.Name);
+        Assert.Equal("15-исх", card.Get("NOutDoc"));
+        Assert.Equal(new[] { card.Id, card.Id }, ids);
     }
 
     [Fact]
@@ -222,6 +246,29 @@ public class ImportDocumentTests
         Assert.Equal(version, versions[1].Get("UID"));
         Assert.Equal("Акт, редакция 2", System.Text.Encoding.UTF8.GetString(versions[1].Content));
         Assert.Single(s.Rows("DOCUMENTFILEUID"));
+    }
+
+    [Fact]
+    public void DocumentFile_ArrivingAsANewVersion_HandsItsVersionOnToItsSignatureAndOperation()
+    {
+        var s = new Stand();
+        s.Set(41, "IsImportAllVersions", "+");
+        Guid earlier = Guid.NewGuid(), operation = Guid.NewGuid();
+        s.Packet.Objects.Add(Object("VERSION", earlier, new { UID = earlier, Name = "Акт.txt", VerN = 1 },
+            Ref("DocumentID", "DOCUMENT_100", DocUid), Ref("FileGlobalID", "DOCUMENTFILEUID", "0e000000-0000-0000-0000-000000000001")));
+        s.AddContent("act1.txt", "Акт, редакция 1", earlier);
+        s.Packet.Objects.Add(Object("OPERATION", operation, new { UID = operation, Name = "Подписание" },
+            Ref("OBJECT", "DOCUMENTFILE", FileUid), Ref("MEMBER", "USER", UserUid), Ref("PhysicalUserID", "USER", UserUid)));
+        s.Packet.Signs.Add(Object("OBJECTESIGN", Guid.NewGuid(), new { Sign = Convert.ToBase64String(new byte[] { 1 }) },
+            Ref("Object", "DOCUMENTFILE", FileUid), Ref("Operation", "OPERATION", operation)));
+        var document = s.ImportDocument();
+        document.AddOperations();
+
+        var version = s.Server.Find((long)s.Rows("OBJECTESIGN").Single().Get("Object"));
+        Assert.Equal("VERSION", version.Entity.Name);
+        Assert.Equal(2L, version.Get("VerN"));
+        Assert.StartsWith("Акт приёма-передачи", System.Text.Encoding.UTF8.GetString(version.Content));
+        Assert.Equal(version.Id, s.Rows("OPERATION").Single().Get("OBJECT"));
     }
 
     [Fact]

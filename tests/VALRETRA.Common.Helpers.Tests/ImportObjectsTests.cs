@@ -161,6 +161,18 @@ public class ImportObjectsTests
         Assert.NotEqual(uid, row.Get("UID"));
     }
 
+    [Fact]
+    public void Vocabulary_Domained_OutsideTheDefaultDomain_MapsTheItemOnce()
+    {
+        var (s, _) = VocabularyStand(VocClass.Domained);
+        s.Set(10, "DomainID", 3);
+        var uid = Guid.NewGuid();
+        var first = Register(new ImportHelper(s.Importer, s.Packet, s.PacketData), uid, "Юрист");
+        Assert.Equal(first.Id, Register(new ImportHelper(s.Importer, s.Packet, s.PacketData), uid, "Юрист").Id);
+        Assert.Equal(3L, s.Rows("POSITION").Single().Get("DomainID"));
+        Assert.Equal(uid, s.Rows("DORRENOR_LDEXCHANGE_OBJECTMAP").Single().Get("OriginalObjUid"));
+    }
+
     [Theory]
     [InlineData(true, 1)]
     [InlineData(false, 0)]
@@ -237,16 +249,17 @@ public class ImportObjectsTests
         }
         Extend("Подготовить ответ");
         var document = s.ImportDocument();
+        var edit = s.Add("RIGHTLIST", ("Name", "Правка"), ("RIGHTGROUP", 526));
         s.Redeliver();
         Extend("Подготовить ответ до 20.05");
-        s.ImportDocument();
+        Assert.Equal(document.Id, s.ImportDocument().Id);
 
         var coding = s.Rows("USERFORCODING").Single();
         Assert.Equal(document.Id, coding.Get("DocumentID"));
         Assert.Equal(12L, coding.Get("UserID"));
-        var rights = s.Rows("RIGHTOBJECT").Single();
-        Assert.Equal(s.Rows("DOCUMENTFILE").Single().Id, rights.Get("ID"));
-        Assert.Equal(right, rights.Get("RightID"));
+        var rights = s.Rows("RIGHTOBJECT").ToList();
+        Assert.All(rights, r => Assert.Equal(s.Rows("DOCUMENTFILE").Single().Id, r.Get("ID")));
+        Assert.Equal(new object[] { right, edit }, rights.Select(r => r.Get("RightID")));
         var taskRow = s.Rows("TASK").Single();
         Assert.Equal("Подготовить ответ до 20.05", taskRow.Get("Name"));
         Assert.Null(taskRow.Get("WorkFlowID"));

@@ -50,7 +50,11 @@ namespace VALRETRA.Common.Helpers.Import.VocabularyStrategy
             // is created rather than overwriting the source domain's one.
             so.NewObjectUid = GetMappedObjectByOriginalUid(so.OriginalUid ?? so.Uid, Options.DomainId) ?? Guid.NewGuid();
 
-            return so.RegisterPrimitive();
+            var id = so.RegisterPrimitive();
+            // The mapping is written once the entry is registered, so a later delivery finds it.
+            if (id != 0)
+                Map(so.OriginalUid ?? so.Uid, so.NewObjectUid.Value, Options.DomainId);
+            return id;
         }
 
 
