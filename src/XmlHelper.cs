@@ -672,7 +672,7 @@ namespace VALRETRA.Common.Helpers
                 version = "2.2",
                 header = new communicationHeader
                 {
-                    type = messageType.Документ,
+                    type = messageType.Уведомление,
                     uid = uid,
                     created = Convert.ToDateTime(doc.Descendants(PsoNs + "CREATED").FirstOrDefault()?.Value),
                     createdSpecified = true,
@@ -731,7 +731,7 @@ namespace VALRETRA.Common.Helpers
                 version = "2.2",
                 header = new communicationHeader
                 {
-                    type = messageType.Документ,
+                    type = messageType.Уведомление,
                     uid = uid,
                     created = Convert.ToDateTime(doc.Descendants(PsoNs + "CREATED").FirstOrDefault()?.Value),
                     createdSpecified = true,
@@ -1079,7 +1079,7 @@ namespace VALRETRA.Common.Helpers
 
         public Guid GetDocumentUid(string num, DateTime date)
         {
-            foreach (DataRow row in _interopService.LoadObjectsList("DOCUMENT", 0, 1, GroupAttributes.Child, new[] { "UID", "RegistrationDate" },
+            foreach (DataRow row in _interopService.LoadObjectsList("DOCUMENT", 0, -1, GroupAttributes.Child, new[] { "UID", "RegistrationDate" },
                 constraint: new GroupConstraint(ConstraintGroups.And,
                     new AttributeConstraint(ConstraintOperations.Equal, "RegistrationNumber", num),
                     new AttributeConstraint(ConstraintOperations.Equal, "ObjectType", 2008)))

@@ -153,7 +153,7 @@ namespace LanDocs.StandIn
 
         /// <summary>
         /// Registers a document card: the journal gives it the next registration number and its name; the
-        /// registration date defaults to now and the state to 1.
+        /// registration date defaults to now, the state to 1 and the creator to the current user.
         /// </summary>
         public long RegisterDocument(EntityInfo entity, IDictionary<string, object> values)
         {
@@ -170,6 +170,8 @@ namespace LanDocs.StandIn
                 row.Values["RegistrationDate"] = DateTime.Now.Date;
             if (row.Get("State") == null)
                 row.Values["State"] = 1L;
+            if (row.Get("CreatorID") == null)
+                row.Values["CreatorID"] = CurrentUserId;
             return id;
         }
 

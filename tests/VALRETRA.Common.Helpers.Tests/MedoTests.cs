@@ -28,12 +28,20 @@ public class MedoTests
         Communication("Уведомление", $"<xdms:notification xdms:type='{type}' xdms:uid='{NotificationUid}' xdms:id='DOC-42'>"
                                      + $"<xdms:{element}>{string.Format(Foundation, date)}{item}</xdms:{element}><xdms:comment>Комментарий</xdms:comment></xdms:notification>");
 
+    private static XDocument Letter(Guid docUid) => Communication("Документ", $@"<xdms:document xdms:uid='{docUid}' xdms:id='DOC-42'><xdms:kind>Письмо</xdms:kind>
+  <xdms:num><xdms:number>12-вх</xdms:number><xdms:date>2024-05-14</xdms:date></xdms:num>
+  <xdms:signatories><xdms:signatory><xdms:person>Петров П.П.</xdms:person><xdms:post>Министр</xdms:post><xdms:signed>2024-05-14</xdms:signed></xdms:signatory></xdms:signatories>
+  <xdms:addressees><xdms:addressee><xdms:organization>Ведомство M</xdms:organization></xdms:addressee><xdms:addressee><xdms:person>Иванов И.И.</xdms:person></xdms:addressee></xdms:addressees>
+  <xdms:pages>2</xdms:pages><xdms:annotation>О сроках</xdms:annotation>
+  <xdms:correspondents><xdms:correspondent><xdms:organization>Министерство N</xdms:organization></xdms:correspondent></xdms:correspondents></xdms:document>
+  <xdms:files><xdms:file xdms:localName='letter.txt' xdms:localId='0'><xdms:group>Текст документа</xdms:group></xdms:file></xdms:files>");
+
     /// <summary>An installation holding the outgoing document 01-02/123 of 14.05.2024 and the MEDO options.</summary>
     private static Stand MedoStand()
     {
         var s = new Stand();
+        s.Add("DOCUMENT_100", ("UID", Guid.NewGuid()), ("RegistrationNumber", "01-02/123"), ("RegistrationDate", "2023-05-14T10:00:00"), ("ObjectType", 2008), ("State", 1));
         s.Add("DOCUMENT_100", ("UID", Outgoing), ("RegistrationNumber", "01-02/123"), ("RegistrationDate", "2024-05-14T10:00:00"), ("ObjectType", 2008), ("State", 1));
-        s.Add("DOCUMENT_100", ("UID", Guid.NewGuid()), ("RegistrationNumber", "01-02/123"), ("RegistrationDate", "2023-01-10T10:00:00"), ("ObjectType", 2008), ("State", 1));
         foreach (var kind in new[] { "Accepted", "Refused", "Assigned", "Prepared", "Sent", "Exec" })
             s.Add("OPTION", ("Name", $"Medo22{kind}JournalUID"), ("Value", "0a000000-0000-0000-0000-000000000020"));
         s.Add("DORRENOR_REASONTEXTMEDO", ("UID", Guid.NewGuid()), ("Name", "Нет подписи"));
@@ -58,13 +66,7 @@ public class MedoTests
     {
         var s = MedoStand();
         var docUid = Guid.NewGuid();
-        var medo = Communication("Документ", $@"<xdms:document xdms:uid='{docUid}' xdms:id='DOC-42'><xdms:kind>Письмо</xdms:kind>
-  <xdms:num><xdms:number>12-вх</xdms:number><xdms:date>2024-05-14</xdms:date></xdms:num>
-  <xdms:signatories><xdms:signatory><xdms:person>Петров П.П.</xdms:person><xdms:post>Министр</xdms:post><xdms:signed>2024-05-14</xdms:signed></xdms:signatory></xdms:signatories>
-  <xdms:addressees><xdms:addressee><xdms:organization>Ведомство M</xdms:organization></xdms:addressee><xdms:addressee><xdms:person>Иванов И.И.</xdms:person></xdms:addressee></xdms:addressees>
-  <xdms:pages>2</xdms:pages><xdms:annotation>О сроках</xdms:annotation>
-  <xdms:correspondents><xdms:correspondent><xdms:organization>Министерство N</xdms:organization></xdms:correspondent></xdms:correspondents></xdms:document>
-  <xdms:files><xdms:file xdms:localName='letter.txt' xdms:localId='0'><xdms:group>Текст документа</xdms:group></xdms:file></xdms:files>");
+        var medo = Letter(docUid);
         var (data, descr) = Convert(s, medo, ("letter.txt", "Текст письма"));
 
         Assert.Equal(Guid.Parse("5b6c7d8e-9f01-4a2b-8c3d-4e5f6a7b8c9d"), data.PacketUid);
@@ -147,11 +149,16 @@ public class MedoTests
     {
         var s = new Stand();
         var document = s.ImportDocumentAndMail();
+        return (s, Export(s, s.Server.FindByUid("INSTRUCTION", Guid.Parse(MailUid)).Id), document.Id);
+    }
+
+    private static ExchangePacketAbonentData Export(Stand s, long mailId)
+    {
         var d = new DescriptionHelper(s.Server);
-        var mail = new Export.Mail(s.Server.FindByUid("INSTRUCTION", Guid.Parse(MailUid)).Id, s.Server, s.Server.Metadata, d, s.Exporter.GetReadOnlyObject, s.Exporter.Logger);
+        var mail = new Export.Mail(mailId, s.Server, s.Server.Metadata, d, s.Exporter.GetReadOnlyObject, s.Exporter.Logger);
         mail.AddToDescription();
         mail.SetAsMainMail();
-        return (s, new ExchangePacketAbonentData { Document = d.Document, Sender = s.Sender }, document.Id);
+        return new ExchangePacketAbonentData { Document = d.Document, Sender = s.Sender };
     }
 
     private static T Read<T>(XDocument medo) =>
@@ -188,6 +195,23 @@ public class MedoTests
         Assert.Throws<ArgumentException>(() => helper.Ld3ToMedo22Document(new ExchangePacketAbonentData()));
     }
 
+    [Fact]
+    public void Ld3ToMedo22Document_OfACardThatCameFromMedo22_KeepsItsNumberAndDate()
+    {
+        var s = MedoStand();
+        var docUid = Guid.NewGuid();
+        var (data, descr) = Convert(s, Letter(docUid), ("letter.txt", "Текст письма"));
+        var card = descr.GetObjects(ObjectFilter.ByUid(docUid)).Single();
+        var document = new Import.Document(card, s.Importer, new Import.ImportHelper(s.Importer, descr, data, card));
+        document.Register();
+        var mail = s.Add("INSTRUCTION", ("UID", Guid.NewGuid()), ("ATTACHEDDOCUMENT", document.Id), ("ERCID", document.Id), ("INITIATOR", 12), ("RECEIVER", 10));
+
+        var medo = Read<document>(new XmlHelper(s.Exporter).Ld3ToMedo22Document(Export(s, mail)));
+        Assert.Equal("12-вх", medo.num.number);
+        Assert.Equal(new DateTime(2024, 5, 14), medo.num.date);
+        Assert.Equal("Иванов И.И.", medo.signatories.Single().person.Value);
+    }
+
     private static ExchangePacketAbonentData NotificationPacket(Stand s, XElement extraMainObjFields)
     {
         var pso = XmlHelper.PsoNs;
@@ -222,13 +246,24 @@ public class MedoTests
         Assert.Equal("01-02/123", acceptedItem.foundation.num.number);
         Assert.Equal("Министерство N", acceptedItem.correspondent.organization.Value);
 
-        var refused = Read<messageNotification>(helper.Ld3ToMedoNotificationRefused(
-            NotificationPacket(s, new XElement(pso + "FIELD", new XAttribute("name", "ReasonTextName"), new XAttribute("value", "Нет подписи ")))));
+        var reason = new XElement(pso + "FIELD", new XAttribute("name", "ReasonTextName"), new XAttribute("value", "Нет подписи "));
+        var refused = Read<messageNotification>(helper.Ld3ToMedoNotificationRefused(NotificationPacket(s, reason)));
         Assert.Equal(notificationType.Отказановрегистрации, refused.type);
         Assert.Equal("Без подписи", refused.comment);
         var refusedItem = (messageNotificationDocumentRefused)refused.Item;
         Assert.Equal(reasonForRejection.Нетподписи, refusedItem.reason);
         Assert.Equal("12-вх", refusedItem.foundation.num.number);
         Assert.Equal("Министерство N", refusedItem.foundation.organization.Value);
+
+        var receiving = MedoStand();
+        var refusedOutgoing = Guid.NewGuid();
+        receiving.Add("DOCUMENT_100", ("UID", refusedOutgoing), ("RegistrationNumber", "12-вх"), ("RegistrationDate", "2024-05-15T10:00:00"), ("ObjectType", 2008), ("State", 1));
+        foreach (var (medo, entity, outgoing) in new[] { (helper.Ld3ToMedoNotificationAccepted(NotificationPacket(s, null)), "DOCUMENT_3227", Outgoing),
+                     (helper.Ld3ToMedoNotificationRefused(NotificationPacket(s, reason)), "DOCUMENT_3229", refusedOutgoing) })
+        {
+            var (_, back) = Convert(receiving, medo);
+            Assert.Equal(entity, back.GetObjects(ObjectFilter.ByUid(Guid.Parse(MailUid))).Single().EntityName);
+            Assert.Equal(outgoing, Value(back.GetObjects(ObjectFilter.ByEntityName("DOCUMENTSHEAF")).Single(), "ChildID"));
+        }
     }
 }
