@@ -18,9 +18,8 @@ namespace VALRETRA.Common.Helpers
         /// </summary>
         public static long FindRootDepartment(IApplicationInteropService interop, long departmentId, ILog log)
         {
-            var visited = new HashSet<long>();
             var id = departmentId;
-            while (visited.Add(id))
+            while (true)
             {
                 var row = interop.LoadObjectsList("DEPARTMENT", 0, 1, GroupAttributes.Minimal, new[] { "ParentID" },
                         new AttributeConstraint(ConstraintOperations.Equal, "ID", id))
@@ -33,7 +32,6 @@ namespace VALRETRA.Common.Helpers
                 }
                 id = Convert.ToInt64(row["ParentID"]);
             }
-            throw new ArgumentException(string.Format(Messages.RootDepartmentNotFound, departmentId));
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 // The exchange host's part of an import, run on the LanDocs stand-in: load the installation, open the incoming
-// packet, register its document card (with its file) and its mail, then print what was created and the log.
+// packet, register its document card (with its file) and its mail, then print what was created. It then exports
+// the imported mail as an outgoing packet, converts that packet to a MEDO 2.2 document and prints both and the log.
 using LanDocs.Common.Exchange.DataContracts;
 using LanDocs.Common.Exchange.Script.Common.Filters;
 using LanDocs.Common.Exchange.Script.Executor.Export;

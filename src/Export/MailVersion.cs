@@ -193,7 +193,7 @@ public class MailVersion : AbstractExportObject
             var stampIds = new List<long>();
 
             // A VERSION object reads its stamps directly. Any other entity reloads the VERSION
-            // with the same _id and reads its STAMPS child list, which is empty when the list is
+            // with the same Id and reads its STAMPS child list, which is empty when the list is
             // null.
             if (Entity.Name == "VERSION")
             {
@@ -201,7 +201,7 @@ public class MailVersion : AbstractExportObject
             }
             else
             {
-                var version = GetReadOnlyObject("VERSION", _id);
+                var version = GetReadOnlyObject("VERSION", Id);
                 ((ILoadable)version).LoadGeneric(GroupAttributes.ImportantAttributes, "STAMPS");
                 // If the loaded entity has no STAMPS child, the child list cannot be read at all,
                 // so this throws rather than silently exporting no stamps.

@@ -5,9 +5,5 @@ namespace VALRETRA.Common.Helpers.Import
     /// </summary>
     public interface IOperationsOwner
     {
-        /// <summary>
-        /// Идентификатор операции в Ландокс по её UID; 0, если операция не найдена
-        /// </summary>
-        long GetOperId(Guid operationUid);
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 
@@ -12,7 +11,6 @@ using System.Xml.Serialization;
 /// Корневой элемент пакета МЭДО 2.2
 /// </summary>
 [Serializable]
-[GeneratedCode("xsd", "4.8.3928.0")]
 [XmlType(Namespace = "http://www.infpres.com/IEDMS")]
 [XmlRoot(Namespace = "http://www.infpres.com/IEDMS", IsNullable = false)]
 public class communication

@@ -200,10 +200,7 @@ namespace LanDocs.StandIn
         {
             foreach (var obj in GetObjects(filters))
                 foreach (var field in fields)
-                {
-                    obj.Fields.RemoveAll(f => f.Name == field.Name);
                     obj.Fields.Add(new ExchangeObjectField { Name = field.Name, Value = field.Value, OwnerEntityName = field.OwnerEntityName ?? obj.EntityName });
-                }
         }
 
         public void AddObjectChildField(IEnumerable<ExchangeObjectSimpleField> fields, params ObjectFilter[] filters)
@@ -277,8 +274,6 @@ namespace LanDocs.StandIn
             var row = Required(id);
             var uid = UidOf(row);
             AddRow(row, null, null, ObjectFlags.None);
-            if (Contents.Any(c => c.ObjectUid == uid))
-                return;
             var name = $"{row.Id}.{LanDocsServer.Text(row.Get("Name")) ?? "content"}";
             Contents.Add(new PacketContent
             {

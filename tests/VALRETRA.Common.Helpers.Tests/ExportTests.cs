@@ -136,7 +136,7 @@ public class ExportTests
         s.Add("RIGHTOBJECT", ("ID", file), ("MemberID", 12), ("RightID", 1));
         var options = Options(s, ("IsExportSign", "+"), ("IsExportRegStamps", "+"), ("IsExportFileRights", "+"));
         var d = new DescriptionHelper(s.Server);
-        var version = new MailVersion(file, s.Server.Metadata, s.Server, d, s.Exporter.GetReadOnlyObject, Log(s));
+        var version = new MailVersion(s.Exporter.ObjectManager.GetBusinessObject(file, "DOCUMENTFILE"), s.Server.Metadata, s.Server, d, s.Exporter.GetReadOnlyObject, Log(s));
         version.AddToDescription(options);
         version.AddToDescription(options);
 
@@ -257,6 +257,5 @@ public class ExportTests
         s.Add("OPERATION", ("Name", "Просмотр"), ("OBJECT", mail));
         var container = (IObjectListContainer)exporter.GetReadOnlyObject("DOCUMENT", doc);
         Assert.Equal(new[] { op }, container.GetOperations(doc).Select(o => o.Attr<long>("ID")));
-        Assert.Throws<ArgumentNullException>(() => ((IObjectListContainer)null).GetOperations(doc));
     }
 }

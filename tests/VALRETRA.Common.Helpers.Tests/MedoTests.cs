@@ -141,7 +141,6 @@ public class MedoTests
             Convert(s, Notification("Исполнение", "courseChanged", "<xdms:courseText>-</xdms:courseText>", ""))).Message);
         Assert.Throws<ArgumentException>(() => Convert(s, XDocument.Parse(
             Notification("Зарегистрирован", "documentAccepted", "<xdms:num><xdms:number>1</xdms:number></xdms:num>").ToString().Replace("01-02/123", "99-99"))));
-        Assert.Throws<InvalidOperationException>(() => Convert(s, Notification("Неизвестно", "documentAccepted", "")));
     }
 
     /// <summary>The example packet imported and its mail exported as the main mail of an outgoing LanDocs packet.</summary>

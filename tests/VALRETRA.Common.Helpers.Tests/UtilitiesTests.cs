@@ -41,6 +41,8 @@ public class UtilitiesTests
     [Fact]
     public void FileUtils_FindsByBareNameIgnoringCase_AndReturnsNullWhenAbsent()
     {
+        // Code page 1251 is registered by XmlHelper's static constructor.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(XmlHelper).TypeHandle);
         var packet = new DescriptionHelper(null);
         var xml = Encoding.GetEncoding(1251).GetBytes("<?xml version=\"1.0\" encoding=\"windows-1251\"?><r>Приказ</r>");
         var content = packet.AddContent(new MemoryStream(xml));

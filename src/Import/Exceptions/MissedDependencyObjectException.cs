@@ -10,12 +10,6 @@ namespace VALRETRA.Common.Helpers.Import.Exceptions
         public MissedDependencyObjectException(ExchangeObject dependency, ExchangeObject obj)
             : base($"Объект {obj} не может быть загружен: не загружен объект {dependency}, от которого он зависит")
         {
-            Dependency = dependency;
-            Object = obj;
         }
-
-        public ExchangeObject Dependency { get; }
-
-        public ExchangeObject Object { get; }
     }
 }
