@@ -151,9 +151,9 @@ namespace VALRETRA.Common.Helpers
             ExchangeObjectSimpleField exchangeObjectSimpleField = obj.AllAttributes().SingleOrDefault<ExchangeObjectSimpleField>((Func<ExchangeObjectSimpleField, bool>)(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)));
             if (exchangeObjectSimpleField == null)
                 return (object)null;
-            // DateTime values are parsed from the value's text by HeuristicDateTimeParse; every
-            // other type goes through CommonTools.ConvertTo.
-            return type == typeof(DateTime) ? (object)HeuristicDateTimeParse(exchangeObjectSimpleField.Value.ToString()) : CommonTools.ConvertTo((object)exchangeObjectSimpleField.Value, type);
+            // DateTime values are parsed from the value's text by HeuristicDateTimeParse, a null
+            // value gives null; every other type goes through CommonTools.ConvertTo.
+            return type == typeof(DateTime) ? (exchangeObjectSimpleField.Value == null ? null : (object)HeuristicDateTimeParse(exchangeObjectSimpleField.Value.ToString())) : CommonTools.ConvertTo((object)exchangeObjectSimpleField.Value, type);
         }
 
         private static object GetRefAttributeValue(
@@ -189,8 +189,8 @@ namespace VALRETRA.Common.Helpers
         public static DateTime HeuristicDateTimeParse(string date)
         {
             DateTime result;
-            // Formats are tried as exact patterns with the current culture, since the provider is
-            // null; "dd.MM.yyyy" gives midnight of that day.
+            // Formats are tried as exact patterns with the invariant culture, so "/" and "tt" keep
+            // their US meaning; "dd.MM.yyyy" gives midnight of that day.
             if (DateTime.TryParseExact(date, new string[8]
             {
                 "dd.MM.yyyy H:mm:ss",
@@ -201,7 +201,7 @@ namespace VALRETRA.Common.Helpers
                 "yyyy-MM-ddTH:mm:ss",
                 "yyyy-MM-ddTHH:mm:ss.fffffffZ",
                 "M/d/yyyy h:mm:ss tt"
-            }, (IFormatProvider)null, DateTimeStyles.None, out result))
+            }, (IFormatProvider)CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
                 return result;
             // Text matching none of the patterns falls back to a culture-dependent DateTime.Parse,
             // which throws FormatException when it cannot read the text.
@@ -399,9 +399,10 @@ namespace VALRETRA.Common.Helpers
         {
             // A count of -1 loads every reference-book type row; IsSkipUpdate is true only when
             // the stored value is "+".
-            return executor.InteropService.LoadObjectsList("DORRENOR_LDEXCHANGE_LDVOCTYPE", 0, -1, GroupAttributes.MinimumWithReferences, new string[3]
+            return executor.InteropService.LoadObjectsList("DORRENOR_LDEXCHANGE_LDVOCTYPE", 0, -1, GroupAttributes.MinimumWithReferences, new string[4]
             {
                 "ID",
+                "ObjectTypeName",
                 "Class",
                 "IsSkipUpdate"
             }, (IConstraint)null, (Dictionary<string, ChildLoadMode>)null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_LDVOCTYPE"].Rows.OfType<DataRow>().Select<DataRow, VocOptions>((Func<DataRow, VocOptions>)(c => new VocOptions(c["ObjectTypeName"].ToString(), (VocClass)Convert.ToInt32(c["Class"]), c["IsSkipUpdate"].ToString() == "+"))).ToList<VocOptions>();

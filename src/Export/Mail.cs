@@ -183,11 +183,11 @@ namespace VALRETRA.Common.Helpers.Export
             var tableSet = InteropService.LoadObjectsList("DOCUMENT", 0, 1,
                 GroupAttributes.LongTexts, new[] { "JournalID" },
                 new AttributeConstraint(ConstraintOperations.Equal, "ID", docId));
-            // When the document has no row, 0 is returned as the journal id.
-            if (tableSet.Tables["DOCUMENT"]?.Rows.Count < 1) {
+            // When the document has no row or no journal, 0 is returned as the journal id.
+            if (!(tableSet.Tables["DOCUMENT"]?.Rows.Count > 0)) {
                 return 0;
             }
-            return (long)tableSet.Tables["DOCUMENT"]?.Rows[0]["JournalID"];
+            return tableSet.Tables["DOCUMENT"].Rows[0]["JournalID"] as long? ?? 0;
         }
 
         private void AddActualMailVersions()

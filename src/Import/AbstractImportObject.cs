@@ -144,12 +144,12 @@ namespace VALRETRA.Common.Helpers.Import
                 .Where(mem =>
                 {
                     // Dates are compared as parsed DateTime values, so a text difference in format
-                    // alone does not count as a change. A null or unparsable package value makes
-                    // DateTime.Parse throw.
+                    // alone does not count as a change. A null package value counts as no date; an
+                    // unparsable one makes DateTime.Parse throw.
                     if (mem.attr.Type == DataTypes.DATE || mem.attr.Type == DataTypes.DATETIME)
                     {
                         var dateVal = bo.Attr<DateTime>(mem.attr.Name);
-                        var paramDateVal = DateTime.Parse(mem.val.ToString() ?? string.Empty);
+                        var paramDateVal = mem.val == null ? default : DateTime.Parse(mem.val.ToString());
                         if (dateVal != paramDateVal)
                         {
                             Log.Info($"Атрибут {mem.attr.Name} сущности {obj.EntityName}/{obj.Uid} в базе {dateVal} отличается от значения в пакете {paramDateVal}. Обновляем объект");
@@ -197,7 +197,7 @@ namespace VALRETRA.Common.Helpers.Import
                 if (attr.attr.Type == DataTypes.DATE || attr.attr.Type == DataTypes.DATETIME)
                 {
                     var dateVal = bo.Attr<DateTime>(attr.attr.Name);
-                    var paramDateVal = DateTime.Parse(attr.val.ToString() ?? string.Empty);
+                    var paramDateVal = attr.val == null ? default : DateTime.Parse(attr.val.ToString());
                     if (dateVal != paramDateVal)
                     {
                         Log.Info($"Атрибут {attr.attr.Name} сущности {obj.EntityName}/{obj.Uid} в базе {dateVal} отличается от значения в пакете {paramDateVal}. Обновляем объект");

@@ -19,7 +19,7 @@ namespace VALRETRA.Common.Helpers.Import
 			// OriginalUid stays null when the field is absent or its value is not a GUID; callers
 			// then fall back to Uid.
 			var originalObjUid = currentObject.Fields.FirstOrDefault(f => f.Name.EqualsOrdIgnore("OriginalObjUid"));
-			if (Guid.TryParse(originalObjUid?.Value.ToString(), out var result))
+			if (Guid.TryParse(originalObjUid?.Value?.ToString(), out var result))
 			{
 				OriginalUid = result;
 			}
@@ -86,10 +86,10 @@ namespace VALRETRA.Common.Helpers.Import
 				{
 					TryGetObjectIdFromLd(Entity.Name, NewObjectUid, out _id);
 				}
-			});
 
-			// Outside the lock; TryAdd keeps the first stored ID if the UID is already present.
-			ImportHelper.ProceedObjects.TryAdd(Uid, _id);
+				// Inside the lock, so a second import of the same UID finds this entry.
+				ImportHelper.ProceedObjects.TryAdd(Uid, _id);
+			});
 		}
 
 		public override bool IsObjectExists()

@@ -252,12 +252,12 @@ namespace VALRETRA.Common.Helpers.Import
                 .Where(m => m.attr != null && !m.attr.Calculated && !Consts.Lists.ActualityExcludedAttributes.Contains(m.attr.Name) && !ExcludedAttributes.Contains(m.attr.Name)).ToList().Where(mem =>
                 {
                     // Date attributes are compared as DateTime values, so differences in text
-                    // format do not count as changes. A null or unparsable packet value makes
-                    // DateTime.Parse throw.
+                    // format do not count as changes. A null packet value counts as no date; an
+                    // unparsable one makes DateTime.Parse throw.
                     if (mem.attr.Type == DataTypes.DateTime || mem.attr.Type == DataTypes.Date)
                     {
                         var dbVal = bo.Attr<DateTime>(mem.attr.Name);
-                        var pacVal = DateTime.Parse(mem.Value.ToString() ?? string.Empty);
+                        var pacVal = mem.Value == null ? default : DateTime.Parse(mem.Value.ToString());
                         if (dbVal != pacVal)
                         {
                             Log.Info($"Атрибут {mem.attr.Name} сущности {obj.EntityName}/{obj.Uid} в базе {dbVal} отличается от значения в пакете {pacVal}. Обновляем объект");

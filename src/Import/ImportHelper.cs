@@ -102,7 +102,7 @@ namespace VALRETRA.Common.Helpers.Import
             // A row marked "+" in IsSkipUpdate turns on skip-update for that vocabulary type; any
             // other value means false.
             return Executor.InteropService.LoadObjectsList("DORRENOR_LDEXCHANGE_LDVOCTYPE", 0, -1, GroupAttributes.Parameters,
-                new[] { "ID", "Class", "IsSkipUpdate" })
+                new[] { "ID", "ObjectTypeName", "Class", "IsSkipUpdate" })
                 .Tables["DORRENOR_LDEXCHANGE_LDVOCTYPE"].Rows.OfType<DataRow>()
                 .Select(c => new VocOptions(c["ObjectTypeName"].ToString(), (VocClass)Convert.ToInt32(c["Class"]), c["IsSkipUpdate"].ToString() == "+")).ToList();
         }
@@ -280,7 +280,7 @@ namespace VALRETRA.Common.Helpers.Import
         public long GetDestJournal(ExchangeObject document, long domainId)
         {
             // Определяем наличие объекта в БД и если есть, то получаем журнал для настроек
-            var findedObjectUid = Guid.TryParse(document.Fields.FirstOrDefault(f => StringHelper.EqualsOrdIgnore(f.Name, "OriginalObjUid"))?.Value.ToString(), out var originalUid)
+            var findedObjectUid = Guid.TryParse(document.Fields.FirstOrDefault(f => StringHelper.EqualsOrdIgnore(f.Name, "OriginalObjUid"))?.Value?.ToString(), out var originalUid)
                 ? originalUid
                 : document.Uid.Value;
             // An OriginalObjUid field in the packet takes priority over the object's own UID, so a

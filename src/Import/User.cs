@@ -135,7 +135,7 @@ namespace VALRETRA.Common.Helpers.Import
             var operationId = 0;
             var operations = new List<BatchOperation>();
 
-            var operation = GetUpdateReferencesBatch(operationId, id, excludedAttrs);
+            var operation = GetUpdateReferencesBatch(operationId, id, _stopAttributes.Union(excludedAttrs ?? new List<string>()).ToList());
             if (operation == null)
             {
                 return;

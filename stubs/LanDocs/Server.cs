@@ -267,7 +267,7 @@ namespace LanDocs.StandIn
             var ds = new DataSet();
             if (Metadata.GetEntity(objectType) is not EntityInfo entity)
                 return ds;
-            var names = new[] { "ID" }.Concat(entity.AllAttributes.Select(a => a.Name)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var names = new[] { "ID" }.Concat(attributes ?? entity.AllAttributes.Select(a => a.Name)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             var table = ds.Tables.Add(objectType);
             foreach (var name in names)
                 table.Columns.Add(name, typeof(object));

@@ -73,6 +73,7 @@ public class ImportDocumentTests
         var archive = s.Add("ABSTRACTJOURNAL", ("Name", "Архив"), ("CARD", 100), ("State", 1));
         s.Set(document.Id, "ContainerID", archive);
         s.Redeliver();
+        s.Obj("DOCUMENT_100").Fields.Add(new ExchangeObjectField { Name = "OriginalObjUid" });
         Assert.Equal(archive, s.Helper().Options.RegJournalId);
     }
 
@@ -140,6 +141,8 @@ public class ImportDocumentTests
 
         s.Redeliver();
         s.Obj("DOCUMENT_100").Fields.Single(f => f.Name == "Annotation").Value = "Изменено";
+        s.Obj("DOCUMENT_100").Fields.Single(f => f.Name == "RegistrationDate").Value = null;
+        s.Obj("DOCUMENT_100").Fields.Add(new ExchangeObjectField { Name = "NOutDocDate", OwnerEntityName = "DOCUMENT_100" });
         var third = s.ImportDocument();
         Assert.Equal(first.Id, third.Id);
         Assert.Equal("Изменено", s.Server.Find(first.Id).Get("Annotation"));

@@ -271,9 +271,9 @@ public class ImportObjectsTests
         var s = new Stand();
         var document = s.ImportDocument();
         Guid operation = Guid.NewGuid(), entry = Guid.NewGuid(), task = Guid.NewGuid();
-        var opObj = Object("OPERATION", operation, new { UID = operation, Name = "Согласование", SessionID = 1 },
+        var opObj = Object("OPERATION", operation, new { UID = operation, Name = "Согласование", SessionID = 1, OriginalObjUid = (string)null },
             Ref("OBJECT", "DOCUMENT_100", DocUid), Ref("MEMBER", "USER", UserUid), Ref("PhysicalUserID", "USER", UserUid));
-        ExchangeObject Entry(string comment) => Object("DOCOPERATION", entry, new { UID = entry, State = 2, Comment = comment },
+        ExchangeObject Entry(string comment) => Object("DOCOPERATION", entry, new { UID = entry, State = 2, Comment = comment, SignDate = (string)null },
             Ref("DocID", "DOCUMENT_100", DocUid), Ref("OperationESign", "OPERATION", operation));
         s.Packet.Objects.Add(opObj);
 
