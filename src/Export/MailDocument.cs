@@ -53,15 +53,18 @@ namespace VALRETRA.Common.Helpers.Export
         /// <param name="helper">Помощник записи описания</param>
         /// <param name="getObject">Делегат для получения объекта.</param>
         /// <param name="log">Логирование.</param>
+        /// <param name="mail">Сообщение, к которому прикреплен документ.</param>
         public MailDocument(
             long id, 
             IApplicationInteropService interopService,
             IRepository repository,
             IDescriptionHelper helper,
             Func<string, long, IIdentifiableBusinessObject> getObject,
-            ILog log) : base(interopService, getObject, log)
+            ILog log,
+            Mail mail = null) : base(interopService, getObject, log)
         {
             _id = id;
+            _mail = mail;
             // The helper is required because every export step writes through it, while the
             // repository is not checked here.
             _helper = helper ?? throw new ArgumentNullException(nameof(helper));
