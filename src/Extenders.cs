@@ -72,8 +72,8 @@ namespace VALRETRA.Common.Helpers
             }
             catch (Exception ex)
             {
-                log.ErrorFormat("Ошибка получения значения типа [{0}] атрибута [{1}] объекта [{2}]", typeof(T), name, (object)obj.EntityName);
-                log.Error((object)ex);
+                log.ErrorFormat("Ошибка получения значения типа [{0}] атрибута [{1}] объекта [{2}]", typeof(T), name, obj.EntityName);
+                log.Error(ex);
                 throw;
             }
         }
@@ -91,7 +91,7 @@ namespace VALRETRA.Common.Helpers
           string name,
           ILog log)
         {
-            log.InfoFormat("Пытаемся получить значение типа [{0}] ссылочного атрибута [{1}] объекта [{2}]", typeof(T), name, (object)obj.EntityName);
+            log.InfoFormat("Пытаемся получить значение типа [{0}] ссылочного атрибута [{1}] объекта [{2}]", typeof(T), name, obj.EntityName);
             try
             {
                 var refAttributeValue = obj.GetRefAttributeValue(name, typeof(T));
@@ -100,7 +100,7 @@ namespace VALRETRA.Common.Helpers
             catch (Exception ex)
             {
                 log.ErrorFormat("Ошибка получения значения типа [{0}] ссылочного атрибута [{1}] объекта [{2}]", typeof(T), name, obj.EntityName);
-                log.Error((object)ex);
+                log.Error(ex);
                 throw;
             }
         }
@@ -118,7 +118,7 @@ namespace VALRETRA.Common.Helpers
           string name,
           ILog log)
         {
-            log.InfoFormat("Пытаемся получить значение типа [{0}] простого атрибута [{1}] объекта [{2}]", typeof(T), name, (object)obj.EntityName);
+            log.InfoFormat("Пытаемся получить значение типа [{0}] простого атрибута [{1}] объекта [{2}]", typeof(T), name, obj.EntityName);
             try
             {
                 var plainAttributeValue = obj.GetPlainAttributeValue(name, typeof(T));
@@ -127,7 +127,7 @@ namespace VALRETRA.Common.Helpers
             catch (Exception ex)
             {
                 log.ErrorFormat("Ошибка получения значения типа [{0}] простого атрибута [{1}] объекта [{2}]", typeof(T), name, obj.EntityName);
-                log.Error((object)ex);
+                log.Error(ex);
                 throw;
             }
         }
@@ -148,12 +148,12 @@ namespace VALRETRA.Common.Helpers
             // Matches by name without regard to case across fields, references and children
             // together; SingleOrDefault throws if more than one attribute carries the same name,
             // and a missing name gives null.
-            ExchangeObjectSimpleField exchangeObjectSimpleField = obj.AllAttributes().SingleOrDefault<ExchangeObjectSimpleField>((Func<ExchangeObjectSimpleField, bool>)(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)));
+            ExchangeObjectSimpleField exchangeObjectSimpleField = obj.AllAttributes().SingleOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (exchangeObjectSimpleField == null)
-                return (object)null;
+                return null;
             // DateTime values are parsed from the value's text by HeuristicDateTimeParse, a null
             // value gives null; every other type goes through CommonTools.ConvertTo.
-            return type == typeof(DateTime) ? (exchangeObjectSimpleField.Value == null ? null : (object)HeuristicDateTimeParse(exchangeObjectSimpleField.Value.ToString())) : CommonTools.ConvertTo((object)exchangeObjectSimpleField.Value, type);
+            return type == typeof(DateTime) ? (exchangeObjectSimpleField.Value == null ? null : (object)HeuristicDateTimeParse(exchangeObjectSimpleField.Value.ToString())) : CommonTools.ConvertTo(exchangeObjectSimpleField.Value, type);
         }
 
         private static object GetRefAttributeValue(
@@ -161,10 +161,10 @@ namespace VALRETRA.Common.Helpers
           string name,
           Type type)
         {
-            ExchangeObjectReferenceField exchangeObjectReferenceField = obj.References.SingleOrDefault<ExchangeObjectReferenceField>((Func<ExchangeObjectReferenceField, bool>)(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)));
+            ExchangeObjectReferenceField exchangeObjectReferenceField = obj.References.SingleOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (exchangeObjectReferenceField == null)
-                return (object)null;
-            return CommonTools.ConvertTo((object)exchangeObjectReferenceField.Value, type);
+                return null;
+            return CommonTools.ConvertTo(exchangeObjectReferenceField.Value, type);
         }
 
         private static object GetPlainAttributeValue(
@@ -172,10 +172,10 @@ namespace VALRETRA.Common.Helpers
           string name,
           Type type)
         {
-            ExchangeObjectField exchangeObjectField = obj.Fields.SingleOrDefault<ExchangeObjectField>((Func<ExchangeObjectField, bool>)(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)));
+            ExchangeObjectField exchangeObjectField = obj.Fields.SingleOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (exchangeObjectField == null)
-                return (object)null;
-            return CommonTools.ConvertTo((object)exchangeObjectField.Value, type);
+                return null;
+            return CommonTools.ConvertTo(exchangeObjectField.Value, type);
         }
 
         private static IEnumerable<ExchangeObjectSimpleField> AllAttributes(
@@ -183,7 +183,7 @@ namespace VALRETRA.Common.Helpers
         {
             // Union drops elements that compare equal, so an attribute object present in more than
             // one collection is returned once.
-            return obj.Fields.Union<ExchangeObjectSimpleField>((IEnumerable<ExchangeObjectSimpleField>)obj.References).Union<ExchangeObjectSimpleField>((IEnumerable<ExchangeObjectSimpleField>)obj.Childs);
+            return obj.Fields.Union<ExchangeObjectSimpleField>(obj.References).Union(obj.Childs);
         }
 
         public static DateTime HeuristicDateTimeParse(string date)
@@ -201,7 +201,7 @@ namespace VALRETRA.Common.Helpers
                 "yyyy-MM-ddTH:mm:ss",
                 "yyyy-MM-ddTHH:mm:ss.fffffffZ",
                 "M/d/yyyy h:mm:ss tt"
-            }, (IFormatProvider)CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+            }, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
                 return result;
             // Text matching none of the patterns falls back to a culture-dependent DateTime.Parse,
             // which throws FormatException when it cannot read the text.
@@ -219,8 +219,8 @@ namespace VALRETRA.Common.Helpers
             if (source == null)
                 throw new ArgumentNullException(nameof(source), "Невозможно получить список операций по объекту");
             IObjectList objectList = source[Consts.Attributes.Child.Logs];
-            objectList.Load(GroupAttributes.Base.ToString(), AttributeConstraint.Equal("OBJECT", (object)objectId));
-            return objectList.ToList<IBusinessObject>();
+            objectList.Load(GroupAttributes.Base.ToString(), AttributeConstraint.Equal("OBJECT", objectId));
+            return objectList.ToList();
         }
 
         public static void MapAllObjects(
@@ -232,10 +232,9 @@ namespace VALRETRA.Common.Helpers
                 // A mapping row is created only when the entity has a UID attribute, the object
                 // has a Uid and no mapping row exists yet for that Uid. If the result table is
                 // absent, the lifted comparison "null <= 0" is false and the object is skipped.
-                if (executor.Repository.GetEntity(exchangeObject.EntityName) is IEntity entity && entity.GetAttribute("UID") != null && exchangeObject.Uid.HasValue && executor.InteropService.LoadObjectsList("DORRENOR_LDEXCHANGE_OBJECTMAP", 0, 1, GroupAttributes.Full, (string[])null, (IConstraint)new AttributeConstraint(ConstraintOperations.Eq, "NewObjectUid", (object)exchangeObject.Uid), (Dictionary<string, ChildLoadMode>)null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_OBJECTMAP"]?.Rows.Count <= 0)
+                if (executor.Repository.GetEntity(exchangeObject.EntityName) is IEntity entity && entity.GetAttribute("UID") != null && exchangeObject.Uid.HasValue && executor.InteropService.LoadObjectsList("DORRENOR_LDEXCHANGE_OBJECTMAP", 0, 1, GroupAttributes.Full, null, new AttributeConstraint(ConstraintOperations.Eq, "NewObjectUid", exchangeObject.Uid), null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_OBJECTMAP"]?.Rows.Count <= 0)
                 {
                     CreateOperation createOperation = new CreateOperation();
-                    CreateOperation oper = createOperation;
                     createOperation.EntityName = "DORRENOR_LDEXCHANGE_OBJECTMAP";
                     createOperation.LocalID = 0L;
                     // On export the object is mapped to itself: both NewObjectUid and
@@ -244,15 +243,15 @@ namespace VALRETRA.Common.Helpers
                     {
                         {
                             "NewObjectUid",
-                            (object) exchangeObject.Uid
+                            exchangeObject.Uid
                         },
                         {
                             "DomainID",
-                            (object) exportHelper.Options.DomainId
+                            exportHelper.Options.DomainId
                         },
                         {
                             "OriginalObjUid",
-                            (object) exchangeObject.Uid
+                            exchangeObject.Uid
                         }
                     };
                     // Each mapping is sent in its own batch, so one failure does not stop the
@@ -261,11 +260,8 @@ namespace VALRETRA.Common.Helpers
                     {
                         using (BatchRequest req = new BatchRequest())
                         {
-                            req.Operations.AddAll<BatchOperation>(new BatchOperation[1]
-                            {
-                                (BatchOperation) oper
-                            });
-                            if (!req.Operations.Any<BatchOperation>())
+                            req.Operations.AddAll<BatchOperation>(createOperation);
+                            if (!req.Operations.Any())
                                 return;
                             req.EmptyStream = true;
                             executor.InteropService.ExecuteBatch(req);
@@ -275,7 +271,7 @@ namespace VALRETRA.Common.Helpers
                     {
                         // A failed mapping is only logged as a warning and the loop moves on to
                         // the next object.
-                        executor.Logger.Warn((object)("Маппинг при экспорте: " + ex.Message));
+                        executor.Logger.Warn("Маппинг при экспорте: " + ex.Message);
                     }
                 }
             }
@@ -287,50 +283,34 @@ namespace VALRETRA.Common.Helpers
         {
             foreach (ExchangeObject exchangeObject in helper.GetObjects())
             {
-                Guid? uid1;
                 // Objects that already carry an OriginalObjUid field are left as they are, so
                 // repeated calls do not add the field twice.
-                if (exchangeObject.Uid.HasValue && !exchangeObject.Fields.Any<ExchangeObjectField>((Func<ExchangeObjectField, bool>)(f => StringHelper.EqualsOrdIgnore(f.Name, "OriginalObjUid"))))
+                if (exchangeObject.Uid.HasValue && !exchangeObject.Fields.Any(f => StringHelper.EqualsOrdIgnore(f.Name, "OriginalObjUid")))
                 {
                     DataTable table = executor.InteropService.LoadObjectsList("DORRENOR_LDEXCHANGE_OBJECTMAP", 0, 1, GroupAttributes.Full, new string[1]
                     {
                         "OriginalObjUid"
-                    }, (IConstraint)new AttributeConstraint(ConstraintOperations.Eq, "NewObjectUid", (object)exchangeObject.Uid), (Dictionary<string, ChildLoadMode>)null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_OBJECTMAP"];
-                    Guid? nullable;
+                    }, new AttributeConstraint(ConstraintOperations.Eq, "NewObjectUid", exchangeObject.Uid), null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_OBJECTMAP"];
+                    Guid? originalUid = null;
                     // Only the first mapping row is used; Guid.Parse throws if its OriginalObjUid
                     // is not a Guid.
                     if (table.Rows.Count >= 1)
                     {
                         string str = table?.Rows[0]["OriginalObjUid"]?.ToString();
-                        nullable = new Guid?(Guid.Parse(str));
+                        originalUid = Guid.Parse(str);
                     }
-                    else
-                    {
-                        uid1 = new Guid?();
-                        nullable = uid1;
-                    }
-                    Guid? uid2 = nullable;
                     // With no mapping row the object is exported without an OriginalObjUid field.
-                    if (uid2.HasValue)
+                    if (originalUid.HasValue)
                     {
-                        IDescriptionHelper descriptionHelper = helper;
                         List<ExchangeObjectField> list = new List<ExchangeObjectField>();
                         list.Add(new ExchangeObjectField()
                         {
                             Name = "OriginalObjUid",
-                            Value = (object)uid2,
+                            Value = originalUid,
                             OwnerEntityName = exchangeObject.EntityName
                         });
-                        ObjectFilter[] objectFilterArray = new ObjectFilter[1];
-                        int index1 = 0;
-                        Guid[] uids = new Guid[1];
-                        int index2 = 0;
-                        uid1 = exchangeObject.Uid;
-                        Guid guid = uid1.Value;
-                        uids[index2] = guid;
                         // The field is attached only to the object whose Uid matches this one.
-                        objectFilterArray[index1] = ObjectFilter.ByUid(uids);
-                        descriptionHelper.AddObjectField((IEnumerable<ExchangeObjectField>)list, objectFilterArray);
+                        helper.AddObjectField(list, ObjectFilter.ByUid(exchangeObject.Uid.Value));
                     }
                 }
             }
@@ -351,16 +331,16 @@ namespace VALRETRA.Common.Helpers
                 return;
             try
             {
-                DataSet dataSet = helper.Executor.InteropService.LoadObjectsList(voc.Item2, 0, 1, GroupAttributes.Full, (string[])null, (IConstraint)new AttributeConstraint(ConstraintOperations.Eq, "UID", (object)voc.Item1), (Dictionary<string, ChildLoadMode>)null, GetListOptions.None);
+                DataSet dataSet = helper.Executor.InteropService.LoadObjectsList(voc.Item2, 0, 1, GroupAttributes.Full, null, new AttributeConstraint(ConstraintOperations.Eq, "UID", voc.Item1), null, GetListOptions.None);
                 if (dataSet?.Tables[voc.Item2]?.Rows.Count < 1)
                     return;
                 // The entry is added to the packet by its database ID, read from the single row
                 // loaded by UID.
-                helper.DescrHelper.AddObject((long)dataSet.Tables[voc.Item2].Rows[0]["ID"], voc.Item2, (string[])null, (string[])null, ObjectFlags.None);
+                helper.DescrHelper.AddObject((long)dataSet.Tables[voc.Item2].Rows[0]["ID"], voc.Item2, null, null, ObjectFlags.None);
             }
             catch (Exception ex)
             {
-                helper.Executor.Logger.Info((object)("Exception " + ex.GetType().Name));
+                helper.Executor.Logger.Info("Exception " + ex.GetType().Name);
                 // The exception type is matched by its name only; a LoggedDataProcessingException
                 // ends this branch quietly, and anything else is rethrown.
                 if (ex.GetType().Name != "LoggedDataProcessingException")
@@ -374,10 +354,7 @@ namespace VALRETRA.Common.Helpers
             // The entry's own references are read back from the packet, keeping only exchangeable
             // ones whose value parses as a Guid, leaving out the entry itself and entries already
             // visited.
-            List<(Guid, string)> list = helper.DescrHelper.GetObjects(ObjectFilter.ByUid(new Guid[1]
-            {
-                voc.Item1
-            })).FirstOrDefault().References.Where<ExchangeObjectReferenceField>((Func<ExchangeObjectReferenceField, bool>)(r => helper.IsExchangeable(r.EntityName) && Guid.TryParse(r.Value.ToString(), out var uid) && uid != voc.Item1 && !result.ContainsKey(uid))).Select(r => (Guid.Parse(r.Value.ToString()), r.EntityName)).ToList<(Guid, string)>();
+            List<(Guid, string)> list = helper.DescrHelper.GetObjects(ObjectFilter.ByUid(voc.Item1)).FirstOrDefault().References.Where(r => helper.IsExchangeable(r.EntityName) && Guid.TryParse(r.Value.ToString(), out var uid) && uid != voc.Item1 && !result.ContainsKey(uid)).Select(r => (Guid.Parse(r.Value.ToString()), r.EntityName)).ToList();
             foreach ((Guid, string) valueTuple in list)
                 AddAllVocs(valueTuple, result, helper);
         }
@@ -391,7 +368,7 @@ namespace VALRETRA.Common.Helpers
           this ExportHelper helper,
           string entity)
         {
-            return helper.Options.VocOptions.Any<VocOptions>((Func<VocOptions, bool>)(vc => StringHelper.EqualsOrdIgnore(vc.ObjectTypeName, helper.Executor.Repository.GetEntity(entity).Type) && (vc.Class == VocClass.Distributed || vc.Class == VocClass.Domained || vc.Class == VocClass.MasterCentralized)));
+            return helper.Options.VocOptions.Any(vc => StringHelper.EqualsOrdIgnore(vc.ObjectTypeName, helper.Executor.Repository.GetEntity(entity).Type) && (vc.Class == VocClass.Distributed || vc.Class == VocClass.Domained || vc.Class == VocClass.MasterCentralized));
         }
 
         public static List<VocOptions> LoadVocOptions(
@@ -405,7 +382,7 @@ namespace VALRETRA.Common.Helpers
                 "ObjectTypeName",
                 "Class",
                 "IsSkipUpdate"
-            }, (IConstraint)null, (Dictionary<string, ChildLoadMode>)null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_LDVOCTYPE"].Rows.OfType<DataRow>().Select<DataRow, VocOptions>((Func<DataRow, VocOptions>)(c => new VocOptions(c["ObjectTypeName"].ToString(), (VocClass)Convert.ToInt32(c["Class"]), c["IsSkipUpdate"].ToString() == "+"))).ToList<VocOptions>();
+            }, null, null, GetListOptions.None).Tables["DORRENOR_LDEXCHANGE_LDVOCTYPE"].Rows.OfType<DataRow>().Select(c => new VocOptions(c["ObjectTypeName"].ToString(), (VocClass)Convert.ToInt32(c["Class"]), c["IsSkipUpdate"].ToString() == "+")).ToList();
         }
 
         public static void AddAllReferences(
@@ -414,24 +391,20 @@ namespace VALRETRA.Common.Helpers
         {
             // First pass: collect referenced Uids that are not objects of the packet yet, one
             // entry per Uid, keeping the entity name of the first reference seen.
-            Dictionary<Guid, string> result1 = new Dictionary<Guid, string>();
+            Dictionary<Guid, string> references = new Dictionary<Guid, string>();
             foreach (ExchangeObject exchangeObject in helper.DescrHelper.GetObjects())
             {
                 foreach (ExchangeObjectReferenceField reference in exchangeObject.References)
                 {
-                    Guid result2;
                     // Reference values that do not parse as a Guid are ignored.
-                    if (Guid.TryParse(reference.Value.ToString(), out result2) && !result1.ContainsKey(result2) && !helper.DescrHelper.GetObjects(ObjectFilter.ByUid(new Guid[1]
-                    {
-                        result2
-                    })).Any<ExchangeObject>())
-                        result1.Add(result2, reference.EntityName);
+                    if (Guid.TryParse(reference.Value.ToString(), out var uid) && !references.ContainsKey(uid) && !helper.DescrHelper.GetObjects(ObjectFilter.ByUid(uid)).Any())
+                        references.Add(uid, reference.EntityName);
                 }
             }
             // Second pass: each collected reference is followed recursively through AddAllVocs,
-            // which shares result3 as its visited set.
-            Dictionary<Guid, string> result3 = new Dictionary<Guid, string>();
-            foreach (KeyValuePair<Guid, string> keyValuePair in result1)
+            // which shares one visited set.
+            Dictionary<Guid, string> visited = new Dictionary<Guid, string>();
+            foreach (KeyValuePair<Guid, string> keyValuePair in references)
             {
                 // VERSIONGUID references and entities without a UID attribute are not loaded as
                 // reference-book entries.
@@ -440,9 +413,9 @@ namespace VALRETRA.Common.Helpers
                     (Guid, string) voc = (keyValuePair.Key, keyValuePair.Value);
                     // The packet is checked again, because an earlier recursive call may already
                     // have added this entry.
-                    if (!result3.ContainsKey(voc.Item1) && !helper.DescrHelper.GetObjects(ObjectFilter.ByUid(new Guid[1]{ voc.Item1 }))
-                        .Any<ExchangeObject>())
-                        AddAllVocs(voc, result3, helper);
+                    if (!visited.ContainsKey(voc.Item1) && !helper.DescrHelper.GetObjects(ObjectFilter.ByUid(voc.Item1))
+                        .Any())
+                        AddAllVocs(voc, visited, helper);
                 }
             }
         }
@@ -468,16 +441,16 @@ namespace VALRETRA.Common.Helpers
                         "DepartmentID"
                     });
 
-                    executor.Logger.Info((object)$"Ищём департамент для пользователя {readOnlyObject.ID}/{readOnlyObject.Attr<long>("DepartmentID", true)}");
+                    executor.Logger.Info($"Ищём департамент для пользователя {readOnlyObject.ID}/{readOnlyObject.Attr<long>("DepartmentID", true)}");
 
                     var rootDepartment = DepartmentUtils.FindRootDepartment(executor.InteropService, readOnlyObject.Attr<long>("DepartmentID", true), executor.Logger);
 
                     return executor.GetReadOnlyObject("DEPARTMENT", rootDepartment);
                 case "DEPARTMENT":
-                    var rootDepartmentForDepatment = DepartmentUtils.FindRootDepartment(executor.InteropService, readOnlyObject.ID, executor.Logger);
-                    executor.Logger.Info((object)$"Ищём департамент для департамента {readOnlyObject.ID}");
+                    var rootDepartmentForDepartment = DepartmentUtils.FindRootDepartment(executor.InteropService, readOnlyObject.ID, executor.Logger);
+                    executor.Logger.Info($"Ищём департамент для департамента {readOnlyObject.ID}");
 
-                    return executor.GetReadOnlyObject("DEPARTMENT", rootDepartmentForDepatment);
+                    return executor.GetReadOnlyObject("DEPARTMENT", rootDepartmentForDepartment);
                 default:
                     // Receivers of any other entity type are rejected.
                     throw new ArgumentException("Получатель пакета имеет неождаемый тип");
@@ -492,7 +465,7 @@ namespace VALRETRA.Common.Helpers
           this IObjectManager objectManager,
           string name)
         {
-            string str = objectManager.Vocabularies["OPTIONS"].FirstOrDefault<IBusinessObject>((Func<IBusinessObject, bool>)(o => o.Attr<string>("Name", true) == name))?.Attr<string>("Value", true);
+            string str = objectManager.Vocabularies["OPTIONS"].FirstOrDefault(o => o.Attr<string>("Name", true) == name)?.Attr<string>("Value", true);
             // A missing option and an option with an empty value both raise ArgumentException, so
             // callers never get null or an empty string.
             if (string.IsNullOrEmpty(str))
