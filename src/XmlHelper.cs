@@ -560,7 +560,7 @@ namespace VALRETRA.Common.Helpers
                         new ExchangeObjectReferenceField { Name = "DOC", Value = uid, OwnerEntityName = signatoryEntity.Name, EntityName = journalEntity.Name },
                     }
                 });
-                helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { (ExchangeObjectSimpleField)new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCSIGNATORY", Value = signUid } }, ObjectFilter.ByUid(uid));
+                helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCSIGNATORY", Value = signUid } }, ObjectFilter.ByUid(uid));
             }
 
             var corrEntity = _repository.GetEntity("LDIAEERCCORRESPONDENT");
@@ -586,7 +586,7 @@ namespace VALRETRA.Common.Helpers
                         new ExchangeObjectReferenceField { Name = "DOC", Value = uid, OwnerEntityName = corrEntity.Name, EntityName = journalEntity.Name },
                     }
                 });
-                helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { (ExchangeObjectSimpleField)new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCCORRESPONDENT", Value = corrUid } }, ObjectFilter.ByUid(uid));
+                helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCCORRESPONDENT", Value = corrUid } }, ObjectFilter.ByUid(uid));
 
             }
             signNumber = 0;
@@ -612,7 +612,7 @@ namespace VALRETRA.Common.Helpers
                         new ExchangeObjectReferenceField { Name = "DOC", Value = uid, OwnerEntityName = addrEntity.Name, EntityName = journalEntity.Name },
                     }
                 });
-                helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { (ExchangeObjectSimpleField)new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCADDRESSEE", Value = addrUid } }, ObjectFilter.ByUid(uid));
+                helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCADDRESSEE", Value = addrUid } }, ObjectFilter.ByUid(uid));
             }
             _logger.Warn($"FirstOrDefault#2 {communication.Items.OfType<communicationFiles>()}");
             var fileEntity = _repository.GetEntity("DOCUMENTFILE");

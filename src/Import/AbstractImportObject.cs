@@ -556,7 +556,7 @@ namespace VALRETRA.Common.Helpers.Import
 
                 if (ImportHelper.ProceedObjects.TryGetValue(uid, out long id))
                 {
-                    ((ExchangeObjectSimpleField)field).Value = id == 0 ? null : (object)id;
+                    field.Value = id == 0 ? null : id;
                     continue;
                 }
 
@@ -628,7 +628,7 @@ namespace VALRETRA.Common.Helpers.Import
                 }
                 foreach (ExchangeObjectReferenceField field in refFields)
                 {
-                    field.Value = parentId == 0 ? null : (object)parentId;
+                    field.Value = parentId == 0 ? null : parentId;
                 }
             }
 
@@ -649,7 +649,7 @@ namespace VALRETRA.Common.Helpers.Import
                             _ = TryGetObjectIdFromLd(refObj.EntityName, reqRefUid, out reqRefId);
                         }
                     }
-                    field.Value = reqRefId == 0 ? null : (object)reqRefId;
+                    field.Value = reqRefId == 0 ? null : reqRefId;
                 }
             }
 
@@ -826,7 +826,7 @@ namespace VALRETRA.Common.Helpers.Import
 
         protected ExchangeObject GetObjectFromDescription(ExchangeObjectField field)
         {
-            var uid = ((ExchangeObjectSimpleField)field).Value.ConvertTo<Guid>();
+            var uid = field.Value.ConvertTo<Guid>();
             var objects = Helper.GetObjects(ObjectFilter.ByUid(uid));
 
             // A UID must identify at most one object in the description file. When there are none,

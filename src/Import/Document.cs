@@ -614,13 +614,13 @@ namespace VALRETRA.Common.Helpers.Import
 			var registration = new RegisterDocumentOperation
 			{
 				LocalID = operId,
-				CardID = ((ExchangeObjectSimpleField)GetAttribute("CardID")).Value.ConvertToLong(),
-				JournalID = ((ExchangeObjectSimpleField)GetRefAttribute("JournalID")).Value.ConvertToLong()
+				CardID = GetAttribute("CardID").Value.ConvertToLong(),
+				JournalID = GetRefAttribute("JournalID").Value.ConvertToLong()
 			};
 
-			registration.Members.AddAll(CurrentObject.Fields.Select(f => new KeyValuePair<string, object>(f.Name, ((ExchangeObjectSimpleField)f).Value)));
-			registration.Members.AddAll(CurrentObject.References.Select(f => new KeyValuePair<string, object>(f.Name, ((ExchangeObjectSimpleField)f).Value)));
-			registration.SystemMembers.Add("UID", ((ExchangeObjectSimpleField)GetAttribute("UID")).Value);
+			registration.Members.AddAll(CurrentObject.Fields.Select(f => new KeyValuePair<string, object>(f.Name, f.Value)));
+			registration.Members.AddAll(CurrentObject.References.Select(f => new KeyValuePair<string, object>(f.Name, f.Value)));
+			registration.SystemMembers.Add("UID", GetAttribute("UID").Value);
 
 			return registration;
 		}

@@ -40,7 +40,7 @@ namespace VALRETRA.Common.Helpers.Import
                 GlobalFileUid = objectGlobalFileUid;
                 // Finds the DOCUMENTFILEUID object whose FileGlobalID field equals this file's
                 // FileGlobalID, compared as strings ignoring case.
-                ExchangeObject foundFileObject = Helper.GetObjects(ObjectFilter.ByEntityName("DOCUMENTFILEUID")).FirstOrDefault(g => g.Fields.Any(f => f.Name.EqualsOrdIgnore("FileGlobalID") && ((object)f.Value).ToString().EqualsOrdIgnore(CurrentObject.Attr<string>("FileGlobalID"))));
+                ExchangeObject foundFileObject = Helper.GetObjects(ObjectFilter.ByEntityName("DOCUMENTFILEUID")).FirstOrDefault(g => g.Fields.Any(f => f.Name.EqualsOrdIgnore("FileGlobalID") && f.Value.ToString().EqualsOrdIgnore(CurrentObject.Attr<string>("FileGlobalID"))));
                 if (foundFileObject != null && Guid.TryParse(foundFileObject.Ref<string>("OriginalFileGlobalID"), out Guid originalFileGlobalUid))
                     OriginalGlobalFileUid = originalFileGlobalUid;
 
@@ -77,7 +77,7 @@ namespace VALRETRA.Common.Helpers.Import
             #region Add stamp
             // The stamp belongs to this file object when its VERSION reference holds this object's
             // uid, compared ignoring case.
-            ExchangeObject stamp = Helper.GetObjects(new ObjectEntityNameFilter("STAMP")).FirstOrDefault(s => s.References.Any(r => r.Name.Equals("VERSION", StringComparison.OrdinalIgnoreCase) && ((object)r.Value).ToString().Equals(CurrentObject.Uid.ToString(), StringComparison.OrdinalIgnoreCase)));
+            ExchangeObject stamp = Helper.GetObjects(new ObjectEntityNameFilter("STAMP")).FirstOrDefault(s => s.References.Any(r => r.Name.Equals("VERSION", StringComparison.OrdinalIgnoreCase) && r.Value.ToString().Equals(CurrentObject.Uid.ToString(), StringComparison.OrdinalIgnoreCase)));
 
             if (stamp == null)
                 return result;
@@ -89,7 +89,7 @@ namespace VALRETRA.Common.Helpers.Import
             var members = new Dictionary<string, object>();
             // Picture holds a content uid; it is replaced by the bytes of that content, every
             // other field is copied as is.
-            members.AddAll(stamp.Fields.Select(f => new KeyValuePair<string, object>(f.Name, f.Name.EqualsOrdIgnore("Picture") ? Helper.Files.GetFileStream(Helper.GetContentName(Guid.Parse(((object)f.Value).ToString()))).ReadFully() : f.Value)));
+            members.AddAll(stamp.Fields.Select(f => new KeyValuePair<string, object>(f.Name, f.Name.EqualsOrdIgnore("Picture") ? Helper.Files.GetFileStream(Helper.GetContentName(Guid.Parse(f.Value.ToString()))).ReadFully() : f.Value)));
             members.AddAll(stamp.References.Select(r => new KeyValuePair<string, object>(r.Name, r.Value)));
 
             var operation = new CreateOperation
