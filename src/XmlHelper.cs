@@ -536,7 +536,7 @@ namespace VALRETRA.Common.Helpers
                     new ExchangeObjectReferenceField { Name = "JournalID", Value = _objectManager.GetOptionValue("Medo22DocumentsJournalUID"), OwnerEntityName = "DOCUMENT", EntityName = "ABSTRACTJOURNAL" }
                 }
             });
-            var signNumber = 0;
+            var ordNum = 0;
             var signatoryEntity = _repository.GetEntity("LDIAEERCSIGNATORY");
             foreach (var sig in medoDocument.signatories)
             {
@@ -547,7 +547,7 @@ namespace VALRETRA.Common.Helpers
                     Uid = signUid,
                     Fields = new List<ExchangeObjectField>
                     {
-                        new ExchangeObjectField { Name = "OrdNum", Value =  (++signNumber).ToString(), OwnerEntityName = signatoryEntity.Name },
+                        new ExchangeObjectField { Name = "OrdNum", Value =  (++ordNum).ToString(), OwnerEntityName = signatoryEntity.Name },
                         new ExchangeObjectField { Name = "Department", Value = sig.department?.Value, OwnerEntityName = signatoryEntity.Name },
                         new ExchangeObjectField { Name = "Organization", Value = sig.organization?.Value, OwnerEntityName = signatoryEntity.Name },
                         new ExchangeObjectField { Name = "Person", Value = sig.person?.Value, OwnerEntityName = signatoryEntity.Name },
@@ -564,7 +564,7 @@ namespace VALRETRA.Common.Helpers
             }
 
             var corrEntity = _repository.GetEntity("LDIAEERCCORRESPONDENT");
-            signNumber = 0;
+            ordNum = 0;
             foreach (var corr in medoDocument.correspondents)
             {
                 var corrUid = Guid.NewGuid();
@@ -574,7 +574,7 @@ namespace VALRETRA.Common.Helpers
                     Uid = corrUid,
                     Fields = new List<ExchangeObjectField>
                     {
-                        new ExchangeObjectField { Name = "OrdNum", Value = (++signNumber).ToString(), OwnerEntityName = corrEntity.Name },
+                        new ExchangeObjectField { Name = "OrdNum", Value = (++ordNum).ToString(), OwnerEntityName = corrEntity.Name },
                         new ExchangeObjectField { Name = "Department", Value = corr.department?.Value, OwnerEntityName = corrEntity.Name },
                         new ExchangeObjectField { Name = "Organization", Value = corr.organization?.Value, OwnerEntityName = corrEntity.Name },
                         new ExchangeObjectField { Name = "Person", Value = corr.person?.Value, OwnerEntityName = corrEntity.Name },
@@ -589,7 +589,7 @@ namespace VALRETRA.Common.Helpers
                 helper.AddObjectChildField(new List<ExchangeObjectSimpleField> { new ExchangeObjectField { Name = "DORRENOR_IAEERC.LDIAEERCCORRESPONDENT", Value = corrUid } }, ObjectFilter.ByUid(uid));
 
             }
-            signNumber = 0;
+            ordNum = 0;
             var addrEntity = _repository.GetEntity("LDIAEERCADDRESSEE");
             foreach (var addressee in medoDocument.addressees)
             {
@@ -600,7 +600,7 @@ namespace VALRETRA.Common.Helpers
                     Uid = addrUid,
                     Fields = new List<ExchangeObjectField>
                     {
-                        new ExchangeObjectField { Name = "OrdNum", Value = (++signNumber).ToString(), OwnerEntityName = addrEntity.Name },
+                        new ExchangeObjectField { Name = "OrdNum", Value = (++ordNum).ToString(), OwnerEntityName = addrEntity.Name },
                         new ExchangeObjectField { Name = "Department", Value = addressee.department?.Value, OwnerEntityName = addrEntity.Name },
                         new ExchangeObjectField { Name = "Organization", Value = addressee.organization?.Value, OwnerEntityName = addrEntity.Name },
                         new ExchangeObjectField { Name = "Person", Value = addressee.person?.Value, OwnerEntityName = addrEntity.Name },
@@ -806,14 +806,14 @@ namespace VALRETRA.Common.Helpers
             var actor = GetObject(mail.Attr<long>("INITIATOR", true), GetEntityName(mail.Attr<long>("INITIATOR", true)));
 
             #region получаем получателя
-            var orgPasses = GetOriginalMails(mail.ID).Select(m =>
+            var receivers = GetOriginalMails(mail.ID).Select(m =>
             {
-                var mm = GetObject(m, "INSTRUCTION");
+                var instruction = GetObject(m, "INSTRUCTION");
                 // просто грузим адресата
-                mm.LoadGeneric(GroupAttributes.Child, "RECEIVER");
-                return GetObject(mm.Attr<long>("RECEIVER", true), GetEntityName(mm.Attr<long>("RECEIVER", true)));
+                instruction.LoadGeneric(GroupAttributes.Child, "RECEIVER");
+                return GetObject(instruction.Attr<long>("RECEIVER", true), GetEntityName(instruction.Attr<long>("RECEIVER", true)));
             }).ToList();
-            var redOrgPasses = _interopService
+            var signOperations = _interopService
                 .LoadObjectsList("OPERATION", -1, -1, GroupAttributes.Child, new[] { "SignState" },
                     new GroupConstraint(ConstraintGroups.And,
                         new AttributeConstraint(ConstraintOperations.Equal, "OBJECT", doc.ID),
@@ -880,7 +880,7 @@ namespace VALRETRA.Common.Helpers
                             }
                         },
                         kind = new qualifiedValue { Value = doc.Attr<string>("DocumentType", true) },
-                        addressees = orgPasses.Select(r =>
+                        addressees = receivers.Select(r =>
                             {
                                 var objType = r.ObjectType.ToUpper();
                                 r.LoadGeneric(GroupAttributes.All, "Name");
@@ -907,7 +907,7 @@ namespace VALRETRA.Common.Helpers
                             date = doc.Attr<DateTime>("RegistrationDate", true),
                             number = doc.Attr<string>("RegistrationNumber", true)
                         },
-                        signatories = !redOrgPasses.Any()
+                        signatories = !signOperations.Any()
                             ? new[]
                             {
                                 new signatory
@@ -918,7 +918,7 @@ namespace VALRETRA.Common.Helpers
                                     signed = doc.Attr<DateTime>("CreateDateTime", true),
                                 }
                             }
-                            : redOrgPasses.Select(o =>
+                            : signOperations.Select(o =>
                             {
                                 var initiator = GetObject(o.Attr<long>("MEMBER", true), "USER");
                                 initiator.LoadGeneric();
@@ -931,8 +931,8 @@ namespace VALRETRA.Common.Helpers
                                 };
                             }).ToArray(),
                         annotation = doc.Attr<string>("Annotation", true),
-                        pages = int.TryParse(doc.Attr<string>("Composition", true), out var pg) && pg > 0 ? doc.Attr<string>("Composition", true) : 1.ToString(),
-                        enclosuresPages = 0.ToString()
+                        pages = int.TryParse(doc.Attr<string>("Composition", true), out var pg) && pg > 0 ? doc.Attr<string>("Composition", true) : "1",
+                        enclosuresPages = "0"
                     },
                     new communicationFiles()
                     {

@@ -48,15 +48,15 @@ public class AttributeMappingProcessor
 	public void Process(ExchangeObjectReferenceField refField)
 	{
 		_log.Info($"Обрабатываем ссылочное поле {refField.Name}");
-		if (!TryGetAttributes(refField.Name, refField.Name, out var srcAttribute1, out var dstAttribute1))
+		if (!TryGetAttributes(refField.Name, refField.Name, out var sourceAttribute, out var dstAttribute))
 		{
 			return;
 		}
 
 		// Only reference-to-reference pairs are copied here; any other type pair is silently
 		// ignored.
-		if (srcAttribute1 is IReferenceAttribute refAttribute &&
-		    dstAttribute1 is IReferenceAttribute dstRefAttribute)
+		if (sourceAttribute is IReferenceAttribute refAttribute &&
+		    dstAttribute is IReferenceAttribute dstRefAttribute)
 		{
 			ProcessReferenceAttribute(refAttribute, dstRefAttribute);
 		}

@@ -194,7 +194,7 @@ namespace VALRETRA.Common.Helpers.Import
                 // The card always gets both JournalID and ContainerID, set to the card's current
                 // journal. Each is added when the packet had none, so an update never points the
                 // card at another container.
-                if (mutableField != null && mutableField is not null)
+                if (mutableField != null)
                     mutableField.Value = jId;
                 else
                     remappedObj.References.Add(new ExchangeObjectReferenceField
@@ -215,15 +215,15 @@ namespace VALRETRA.Common.Helpers.Import
                 return;
             }
 
-            var mutableField1 = remappedObj.References.SingleOrDefault(e => e.Name.Equals("JournalID"));
-            if (mutableField1 != null)
-                mutableField1.Value = destJournalId;
+            var journalReference = remappedObj.References.SingleOrDefault(e => e.Name.Equals("JournalID"));
+            if (journalReference != null)
+                journalReference.Value = destJournalId;
             else
                 remappedObj.References.Add(new ExchangeObjectReferenceField
                     { EntityName = "ABSTRACTJOURNAL", Name = "JournalID", OwnerEntityName = "DOCUMENT", Value = destJournalId });
-            mutableField1 = remappedObj.References.SingleOrDefault(e => e.Name.Equals("ContainerID"));
-            if (mutableField1 != null)
-                mutableField1.Value = destJournalId;
+            journalReference = remappedObj.References.SingleOrDefault(e => e.Name.Equals("ContainerID"));
+            if (journalReference != null)
+                journalReference.Value = destJournalId;
             else
                 remappedObj.References.Add(new ExchangeObjectReferenceField
                     { EntityName = "ABSTRACTJOURNAL", Name = "ContainerID", OwnerEntityName = "DOCUMENT", Value = destJournalId });
