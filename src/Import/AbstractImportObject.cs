@@ -61,7 +61,7 @@ namespace VALRETRA.Common.Helpers.Import
 
             Options =
                 helper.Options ??
-                throw new ArgumentNullException(nameof(ExchangeData));
+                throw new ArgumentNullException(nameof(Options));
 
             Uid =
                 CurrentObject.Uid == null
@@ -605,9 +605,9 @@ namespace VALRETRA.Common.Helpers.Import
             if (vocList.Any(v => v.CurrentObject.Uid == obj.Uid))
                 return;
 
-            var isVoc = ObjectManager.Vocabularies
+            var vocabularyNames = ObjectManager.Vocabularies
                 .GetVocabulriesNamesByEntityNames(new string[] { obj.EntityName });
-            if (isVoc is null || !isVoc.Any())
+            if (vocabularyNames is null || !vocabularyNames.Any())
                 return;
 
             // The parent is registered first so that the child's Parent field can carry the
@@ -672,8 +672,8 @@ namespace VALRETRA.Common.Helpers.Import
         {
             // References whose entity has no UID attribute cannot be looked up by GUID, so they
             // are left untouched.
-            var r = Repository.GetEntity(reference.EntityName)?.GetAttribute("UID");
-            if (r is null)
+            var uidAttribute = Repository.GetEntity(reference.EntityName)?.GetAttribute("UID");
+            if (uidAttribute is null)
                 return;
             if (!Guid.TryParse(reference.Value?.ToString(), out var referenceUid))
                 return;
@@ -703,9 +703,9 @@ namespace VALRETRA.Common.Helpers.Import
             var vocabulary = vocList.FirstOrDefault(v => v.CurrentObject.Uid == referenceUid);
             if (vocabulary == null)
             {
-                var isVoc = ObjectManager.Vocabularies
+                var vocabularyNames = ObjectManager.Vocabularies
                 .GetVocabulriesNamesByEntityNames(new string[] { reference.EntityName });
-                if (isVoc is null || !isVoc.Any())
+                if (vocabularyNames is null || !vocabularyNames.Any())
                 {
                     // For an ordinary object, the package's OriginalObjUid is preferred when it is
                     // present. It is then mapped into this domain. If there is no mapping, the
@@ -788,8 +788,7 @@ namespace VALRETRA.Common.Helpers.Import
         {
             Log.InfoFormat("Пытаемся найти идентификатор объекта [{0}/{1}] в Ландокс", entityName, value);
             registeredObjectId = 0;
-            DataTable resultTable;
-            resultTable = InteropService.LoadObjectsList
+            var resultTable = InteropService.LoadObjectsList
             (
                 entityName, 0, 1,
                 GroupAttributes.Primitive, null,

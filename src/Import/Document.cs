@@ -678,12 +678,12 @@ namespace VALRETRA.Common.Helpers.Import
                         // A link that is already in the packet is reused. Otherwise a link object
                         // joining this card and the child is built, so a many-to-many child is
                         // always registered through its link.
-                        var ch = Helper.GetObjects(new ObjectEntityNameFilter(childMany.LinkEntity.Name))
+                        var link = Helper.GetObjects(new ObjectEntityNameFilter(childMany.LinkEntity.Name))
                             .FirstOrDefault(c => c.Ref<Guid>(childMany.ParentRef.Name) == CurrentObject.Uid
                                                  && c.Ref<Guid>(childMany.ToRef.Name) == uid);
-                        if (ch is null)
+                        if (link is null)
                         {
-                            ch = new ExchangeObject
+                            link = new ExchangeObject
                             {
                                 EntityName = childMany.LinkEntity.Name,
                                 Uid = Guid.NewGuid(),
@@ -706,7 +706,7 @@ namespace VALRETRA.Common.Helpers.Import
                                 }
                             };
                         }
-                        new SimpleImportObject(ch, ImportHelper).Register();
+                        new SimpleImportObject(link, ImportHelper).Register();
 
                     }
                 }

@@ -28,9 +28,8 @@ namespace VALRETRA.Common.Helpers.Import
                 _fileName = Helper.GetContentName(descriptionId.Value);
             }
 
-            // The null or empty check is covered by the whitespace check; either way a file
-            // without a resolvable content name cannot be imported.
-            if (String.IsNullOrEmpty(_fileName) || String.IsNullOrWhiteSpace(_fileName))
+            // A file without a resolvable content name cannot be imported.
+            if (String.IsNullOrWhiteSpace(_fileName))
             {
                 throw new ArgumentException($"Не удалось определить имя контента файла [{fileObject.EntityName}]");
             }
@@ -253,9 +252,9 @@ namespace VALRETRA.Common.Helpers.Import
             files.LoadGeneric(LanDocs.CommonTypes.ServerTypes.GroupAttributes.Plain | LanDocs.CommonTypes.ServerTypes.GroupAttributes.Reference, "FileGlobalID");
             // A version whose UID equals this object's new uid means it was imported before; its
             // id is reused and no add operation is made.
-            IBusinessObject foundFileGloablUid = files.FirstOrDefault(v => v.Attr<Guid>("UID") == NewObjectUid);
-            if (foundFileGloablUid != null)
-                return (oper: null, "", foundFileGloablUid.Attr<long>("ID"));
+            IBusinessObject foundVersion = files.FirstOrDefault(v => v.Attr<Guid>("UID") == NewObjectUid);
+            if (foundVersion != null)
+                return (oper: null, "", foundVersion.Attr<long>("ID"));
 
             // Files with a global uid are matched by FileGlobalID, others by FileNumber; a match
             // adds a new version, no match adds a new file.
@@ -267,8 +266,8 @@ namespace VALRETRA.Common.Helpers.Import
             }
 
             _owner.Files.LoadGeneric(LanDocs.CommonTypes.ServerTypes.GroupAttributes.Plain | LanDocs.CommonTypes.ServerTypes.GroupAttributes.Reference, "FileNumber");
-            var fileNumber = _owner.Files.FirstOrDefault(f => f.Attr<long>("FileNumber") == CurrentObject.Attr<long>("FileNumber"));
-            return fileNumber == null ? (CreateAddFileOperation(batchId, docId), "NEWFILE", 0) : (CreateAddVersionOperation(batchId, fileNumber), "NEWVERSION", 0);
+            var fileByNumber = _owner.Files.FirstOrDefault(f => f.Attr<long>("FileNumber") == CurrentObject.Attr<long>("FileNumber"));
+            return fileByNumber == null ? (CreateAddFileOperation(batchId, docId), "NEWFILE", 0) : (CreateAddVersionOperation(batchId, fileByNumber), "NEWVERSION", 0);
 
         }
 
@@ -329,7 +328,7 @@ namespace VALRETRA.Common.Helpers.Import
             return versionOperation;
         }
 
-        #region Создание операций для обновления обновления
+        #region Создание операций для обновления
         private UpdateOperation CreateUpdateOperation(int batchId, string fileOperId, string operTypeName)
         {
             // UID and FileGlobalID are left out of both plain and reference members; the uid goes
