@@ -105,12 +105,12 @@ namespace VALRETRA.Common.Helpers.Import
 
             // Only an object with entity name OPERATION is accepted among those sharing the UID;
             // if none matches, null is passed on.
-            var operationObj = ((IDescriptionHelperReader)Helper)
+            var operationObj = Helper
                 .GetObjects(ObjectFilter.ByUid(operationUid))
                 .FirstOrDefault(o => o.EntityName.Equals("OPERATION"));
-            var converter = new Log(operationObj, ImportHelper);
-            converter.Register();
-            var operation = converter.GetBusinessObject();
+            var operationImporter = new Log(operationObj, ImportHelper);
+            operationImporter.Register();
+            var operation = operationImporter.GetBusinessObject();
             if (operation == null)
                 throw new ArgumentException("");
             // A zero ID means the operation was not saved; for MD_DOC_APPROVAL this is a missing

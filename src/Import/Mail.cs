@@ -173,8 +173,6 @@ namespace VALRETRA.Common.Helpers.Import
             batchId = 0;
             using (var batch = new BatchRequest())
             {
-                var signBatchBuilder = new SignBatchBuilder(this, CurrentObject, ImportHelper);
-
                 // The batch is sent even if it has no operations.
                 batch.Operations.AddAll(GetUpdateParentOperations(ref batchId));
 
@@ -273,18 +271,18 @@ namespace VALRETRA.Common.Helpers.Import
                 attrs.Add("INSTRUCTIONRESULT", resultState);
 
             // A zero worker is not copied, so the parent keeps its current worker.
-            var wорker = bo.Attr<long>("WORKER", true);
-            if (wорker != 0)
-                attrs.Add("WORKER", wорker);
+            var worker = bo.Attr<long>("WORKER", true);
+            if (worker != 0)
+                attrs.Add("WORKER", worker);
 
-            var createOp = new UpdateOperation
+            var updateOp = new UpdateOperation
             {
                 EntityName = "INSTRUCTION",
                 LocalID = ++batchId,
                 Members = attrs
             };
 
-            ops.Add(createOp);
+            ops.Add(updateOp);
 
             return ops;
         }
@@ -326,30 +324,30 @@ namespace VALRETRA.Common.Helpers.Import
             if (CurrentObject.Attr<long>("INSTRUCTIONSTATE") < currentState)
                 return null;
 
-            var createOperation = new UpdateOperation
+            var updateOperation = new UpdateOperation
             {
                 LocalID = operId,
                 EntityName = Entity.Name,
                 Version = VersionOption.NoAnalyze
             };
 
-            createOperation.Members.Add(@"ID", objId);
-            createOperation.SystemMembers.Add("UID", NewObjectUid);
+            updateOperation.Members.Add("ID", objId);
+            updateOperation.SystemMembers.Add("UID", NewObjectUid);
 
             // These attributes are set only when the incoming object carries them.
             var tmpAttr = GetRefAttribute("INSTRUCTIONSTATE");
             if (tmpAttr != null)
-                createOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
+                updateOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
 
             tmpAttr = GetRefAttribute("INITIATOR");
             if (tmpAttr != null)
-                createOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
+                updateOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
 
             tmpAttr = GetRefAttribute("CreatorRef");
             if (tmpAttr != null)
-                createOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
+                updateOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
 
-            return createOperation;
+            return updateOperation;
         }
 
         /// <summary>

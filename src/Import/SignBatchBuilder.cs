@@ -126,7 +126,7 @@ namespace VALRETRA.Common.Helpers.Import
             // SignDate is taken raw from the exchange fields and is null when absent.
             var signDate = sign.Fields.FirstOrDefault(f => f.Name.Equals("SignDate"))?.Value;
 
-            var fields = new CreateOperation
+            var createOperation = new CreateOperation
             {
                 LocalID = batchId,
                 EntityName = "OBJECTESIGN",
@@ -143,9 +143,9 @@ namespace VALRETRA.Common.Helpers.Import
                 }
             };
 
-            Log.Info(fields);
+            Log.Info(createOperation);
 
-            return fields;
+            return createOperation;
         }
         
         private BatchOperation GetOperationSignBatch(int batchId, long signOperId, ExchangeObject oper)
@@ -170,7 +170,7 @@ namespace VALRETRA.Common.Helpers.Import
                 }
             }
 
-            var fields = new CreateOperation
+            var createOperation = new CreateOperation
             {
                 LocalID = batchId,
                 EntityName = "OPERATIONESIGN",
@@ -181,9 +181,9 @@ namespace VALRETRA.Common.Helpers.Import
                 }
             };
 
-            Log.Info(fields);
+            Log.Info(createOperation);
 
-            return fields;
+            return createOperation;
         }
     }
 }

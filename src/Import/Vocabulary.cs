@@ -127,57 +127,57 @@ namespace VALRETRA.Common.Helpers.Import
             switch (Entity.Name)
             {
                 case "USER":
-                    var u = new User(CurrentObject, ImportHelper)
+                    var user = new User(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
-                    Id = u.RegisterPrimitive();
+                    Id = user.RegisterPrimitive();
                     // Runs after the user has an Id, since the SID history is processed against
                     // that Id.
-                    u.SidHistoryPrecessing(Id);
-                    VocObj = u;
+                    user.SidHistoryPrecessing(Id);
+                    VocObj = user;
                     return;
                 case "ORGANIZATION":
-                    var o = new Organization(CurrentObject, ImportHelper)
+                    var organization = new Organization(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
-                    Id = o.RegisterPrimitive();
-                    VocObj = o;
+                    Id = organization.RegisterPrimitive();
+                    VocObj = organization;
                     return;
             }
 
             // Each strategy receives IsSkipUpdate from the same options that selected the book
             // class.
-            VocabularyStrategy.Interfaces.IVocStrategy intern;
+            VocabularyStrategy.Interfaces.IVocStrategy strategy;
             switch (VocabularyClass)
             {
                 case VocClass.Contoured:
-                    intern = new VocabularyStrategy.ContouredVocabulary(CurrentObject, ImportHelper)
+                    strategy = new VocabularyStrategy.ContouredVocabulary(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
                     break;
                 case VocClass.Distributed:
-                    intern = new VocabularyStrategy.DistributedVocabulary(CurrentObject, ImportHelper)
+                    strategy = new VocabularyStrategy.DistributedVocabulary(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
                     break;
                 case VocClass.Domained:
-                    intern = new VocabularyStrategy.DomainedVocabulary(CurrentObject, ImportHelper)
+                    strategy = new VocabularyStrategy.DomainedVocabulary(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
                     break;
                 case VocClass.MasterCentralized:
-                    intern = new VocabularyStrategy.MasterCentralizedVocabulary(CurrentObject, ImportHelper)
+                    strategy = new VocabularyStrategy.MasterCentralizedVocabulary(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
                     break;
                 case VocClass.SlaveCentralized:
-                    intern = new VocabularyStrategy.SlaveCentralizedVocabulary(CurrentObject, ImportHelper)
+                    strategy = new VocabularyStrategy.SlaveCentralizedVocabulary(CurrentObject, ImportHelper)
                     {
                         IsSkipUpdate = _vocOptions.IsSkipUpdate
                     };
@@ -186,7 +186,7 @@ namespace VALRETRA.Common.Helpers.Import
                     throw new ArgumentOutOfRangeException(nameof(VocabularyClass), VocabularyClass, null);
             }
 
-            Id = intern.ExecutePrimitive();
+            Id = strategy.ExecutePrimitive();
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace VALRETRA.Common.Helpers.Import
             var vocs = ObjectManager.Vocabularies.GetVocabulriesNamesByEntityNames(new[] { entityName });
             if (vocs == null || !vocs.Any())
                 throw new Exception($"Ссылочный объект не является элементом справочника. Имя сущности: {entityName}");
-            var source = ((IObjectListContainer)ObjectManager.Vocabularies)[vocs.Single()];
+            var source = ObjectManager.Vocabularies[vocs.Single()];
             if (source == null)
                 throw new Exception($"Ссылочный объект не является элементом справочника. Имя сущности: {entityName}");
             return source;
