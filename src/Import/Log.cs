@@ -66,12 +66,12 @@ namespace VALRETRA.Common.Helpers.Import
 
             // MEMBER is the acting user and PhysicalUserID the physical one; both are read after
             // reference mapping, so they are local IDs.
-            int tmpOper = CurrentObject.Ref<int>("MEMBER", Log);
+            int userId = CurrentObject.Ref<int>("MEMBER", Log);
             int physical = CurrentObject.Ref<int>("PhysicalUserID", Log);
 
             //Создаём виртуальную сессию
             int virtualSessionId = CommonTools.ConvertTo<int>(InteropService.CallMethod("SESSION", "CreateVirtualSession",
-                new Dictionary<string, object>() { { "UserID", tmpOper }, { "PhysicalUserID", physical } }).ReturnValue);
+                new Dictionary<string, object>() { { "UserID", userId }, { "PhysicalUserID", physical } }).ReturnValue);
 
             return CreateLog(batchId, virtualSessionId, CurrentObject);
         }
@@ -93,11 +93,11 @@ namespace VALRETRA.Common.Helpers.Import
         {
             // These names are skipped case-insensitively, but the special-field check below is
             // case-sensitive, so "uid" in another case becomes an ordinary member.
-            var dontAddSectionLog = new[] { "ID", "ESIGN", "SessionID" };
+            var skippedFields = new[] { "ID", "ESIGN", "SessionID" };
             var specialLogFields = new[] { "ExecDateTime", "StartDateTime", "UID", "MEMBER", "USER" };
 
             foreach (var field in signOperObject.Fields.Union(signOperObject.References))
-                if (dontAddSectionLog.All(s => !s.Equals(field.Name, StringComparison.OrdinalIgnoreCase)))
+                if (skippedFields.All(s => !s.Equals(field.Name, StringComparison.OrdinalIgnoreCase)))
                     if(specialLogFields.Contains(field.Name))
                         if (field.Name.Equals("UID"))
                         {

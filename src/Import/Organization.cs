@@ -45,26 +45,26 @@ namespace VALRETRA.Common.Helpers.Import
                 return _bo.ID();
             }
 
-            var responseId = 0;
+            var batchId = 0;
             var batches = new List<BatchOperation>();
-            batches.AddAll(GetCreatePrimitiveBatch(responseId, Uid, _stopAttributes));
+            batches.AddAll(GetCreatePrimitiveBatch(batchId, Uid, _stopAttributes));
 
-            using var br = new BatchRequest();
-            br.Operations
+            using var batchRequest = new BatchRequest();
+            batchRequest.Operations
                 .AddAll(batches);
 
             // Returns 0 when the create batch produced no operations, so callers must treat 0 as
             // "not registered".
-            if (!br.Operations.Any())
+            if (!batchRequest.Operations.Any())
             {
                 return 0;
             }
 
-            br.EmptyStream = true;
+            batchRequest.EmptyStream = true;
 
             // The request holds exactly one operation, so Single() takes the new object's ID; more
             // or fewer results throw.
-            var id = InteropService.ExecuteBatch(br)
+            var id = InteropService.ExecuteBatch(batchRequest)
                 .Results
                 .Single().Result;
 
@@ -93,27 +93,27 @@ namespace VALRETRA.Common.Helpers.Import
                 return;
             }
 
-            var responseId = 0;
+            var batchId = 0;
             var batches = new List<BatchOperation>();
-            BatchOperation urb = GetUpdateReferencesBatch(responseId, id, excludedAttrs);
-            if (urb == null)
+            BatchOperation updateBatch = GetUpdateReferencesBatch(batchId, id, excludedAttrs);
+            if (updateBatch == null)
             {
                 return;
             }
 
-            batches.AddAll(urb);
+            batches.AddAll(updateBatch);
 
-            using var br = new BatchRequest();
-            br.Operations
+            using var batchRequest = new BatchRequest();
+            batchRequest.Operations
                 .AddAll(batches);
 
-            if (!br.Operations.Any())
+            if (!batchRequest.Operations.Any())
             {
                 return;
             }
 
-            br.EmptyStream = true;
-            InteropService.ExecuteBatch(br);
+            batchRequest.EmptyStream = true;
+            InteropService.ExecuteBatch(batchRequest);
 
             // Marked as processed only after the batch has run, so a failed update is retried on
             // the next call.

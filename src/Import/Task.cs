@@ -88,16 +88,16 @@ namespace VALRETRA.Common.Helpers.Import
                 .Where(r => !excludeRefFields.Contains(r.Name))
                 .Select(f => new KeyValuePair<string, object>(f.Name, f.Value)));
 
-            var block = new UpdateOperation
+            var operation = new UpdateOperation
             {
                 EntityName = CurrentObject.EntityName,
                 LocalID = batchId,
                 Members = members,
             };
 
-            Log.Info(block);
+            Log.Info(operation);
 
-            return block;
+            return operation;
         }
 
         private BatchOperation GetCreateBatch(int batchId)
@@ -122,16 +122,16 @@ namespace VALRETRA.Common.Helpers.Import
                 .Where(r => !excludeRefFields.Contains(r.Name))
                 .Select(f => new KeyValuePair<string, object>(f.Name, f.Value)));
 
-            var block = new CreateOperation
+            var operation = new CreateOperation
             {
                 EntityName = CurrentObject.EntityName,
                 LocalID = batchId,
                 Members = members,
             };
 
-            Log.Info(block);
+            Log.Info(operation);
 
-            return block;
+            return operation;
         }
 
         protected override void RegisterObject()
@@ -142,10 +142,10 @@ namespace VALRETRA.Common.Helpers.Import
             // carry mapped values.
             UpdateAllReferencesWithMappingFlat();
 
-            var id = 0;
+            var batchId = 0;
             using var batch = new BatchRequest();
 
-            batch.Operations.AddAll(GetOperations(ref id));
+            batch.Operations.AddAll(GetOperations(ref batchId));
 
             // Defensive only; GetOperations always returns one operation.
             if (!batch.Operations.Any())
