@@ -232,18 +232,18 @@ namespace VALRETRA.Common.Helpers.Export
 
         public IReadOnlyCollection<IBusinessObject> GetVersions()
         {
-            var errand = new List<IBusinessObject>();
+            var versions = new List<IBusinessObject>();
             // A null many-to-many result gives an empty list. Children whose VERSION object cannot
             // be read are skipped.
             var childObjs = GetMany2ManyChilds("FILES");
             if (childObjs == null) {
-                return errand;
+                return versions;
             }
             var files = childObjs.Select(p => GetReadOnlyObject("VERSION", p)).Where(p => p != null);
             foreach (var file in files) {
-                errand.Add(file);
+                versions.Add(file);
             }
-            return errand;
+            return versions;
         }
 
         public IReadOnlyCollection<IIdentifiableBusinessObject> GetAllMemberReferencedObjects()
@@ -270,7 +270,7 @@ namespace VALRETRA.Common.Helpers.Export
         {
             var objectEntityName = InteropService.GetObjectTypeName(_id);
             // An empty or whitespace type name means the id could not be resolved to any entity.
-            if (string.IsNullOrEmpty(objectEntityName) || string.IsNullOrWhiteSpace(objectEntityName))
+            if (string.IsNullOrWhiteSpace(objectEntityName))
             {
                 throw new ArgumentNullException(string.Format("Не удалось определить имя сущности объекта на выгрузку [{0}]", _id), (Exception)null);
             }

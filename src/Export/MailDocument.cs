@@ -134,7 +134,7 @@ namespace VALRETRA.Common.Helpers.Export
             // The journal is exported as a separate object so the document's JournalID reference
             // can be resolved on the receiving side. This throws if the document has no journal
             // reference.
-            var journalReference = (IIdentifiableObject)CurrentObject.GetReference("JournalID");
+            var journalReference = CurrentObject.GetReference("JournalID");
 
             _helper.AddObject(journalReference.ID);
         }
@@ -310,9 +310,9 @@ namespace VALRETRA.Common.Helpers.Export
             if (options.IsExportDocOptions)
             { 
 
-                foreach (var row in Users)
+                foreach (var user in Users)
                 {
-                    _helper.AddObject(row.Attr<long>("ID"));
+                    _helper.AddObject(user.Attr<long>("ID"));
 
                     // For each acquainted user, a USERFORCODING entry is added, keyed by the pair
                     // DocumentID and UserID. This is in addition to the user object itself, so the
@@ -323,7 +323,7 @@ namespace VALRETRA.Common.Helpers.Export
                             new Tuple<string, long>("DocumentID", Id),
                             new Tuple<string, long>(
                                 "UserID",
-                                row.Attr<long>("ID"))
+                                user.Attr<long>("ID"))
                         },
                         "USERFORCODING");
                 }

@@ -118,8 +118,8 @@ public class MailVersion : AbstractExportObject
         {
             // Content is added only when no exchange object with this Uid is in the description
             // yet. This keeps a repeated call from adding the same version twice.
-            var docFileUid = _helper.GetObjects(ObjectFilter.ByUid(Uid)).Any();
-            if(!docFileUid)
+            var isInDescription = _helper.GetObjects(ObjectFilter.ByUid(Uid)).Any();
+            if(!isInDescription)
             {
                 Log.Info($"Adding object {Id}");
                 _helper.AddContent(Id);
@@ -150,12 +150,12 @@ public class MailVersion : AbstractExportObject
 
         // A DOCUMENTFILEUID record is shared by every version with the same FileGlobalID. It is
         // searched for case-insensitively so each file gets exactly one record.
-        var d = _helper.GetObjects(ObjectFilter.ByEntityName("DOCUMENTFILEUID")).FirstOrDefault(g =>
+        var documentFileUid = _helper.GetObjects(ObjectFilter.ByEntityName("DOCUMENTFILEUID")).FirstOrDefault(g =>
                 g.Fields.Any(
                 f => f.Name.EqualsOrdIgnore("FileGlobalID") 
                     && f.Value.ToString().EqualsOrdIgnore(_fileObject.Attr<string>("FileGlobalID", true))));
         
-        if (d == null)
+        if (documentFileUid == null)
         {
             _helper.AddObject(
             new CompoundKey(_fileObject.Attr<long>("DocumentID", true), _fileObject.Attr<long>("FileNumber", true)), 
@@ -169,7 +169,7 @@ public class MailVersion : AbstractExportObject
             {
                 // Single throws unless exactly one record matches. The AddObject call just above
                 // is expected to have produced exactly that one record.
-                d = _helper.GetObjects(ObjectFilter.ByEntityName("DOCUMENTFILEUID")).Single(g =>
+                documentFileUid = _helper.GetObjects(ObjectFilter.ByEntityName("DOCUMENTFILEUID")).Single(g =>
                     g.Fields.Any(
                         f => f.Name.EqualsOrdIgnore("FileGlobalID") 
                             && f.Value.ToString().EqualsOrdIgnore(_fileObject.Attr<string>("FileGlobalID", true))));
@@ -181,7 +181,7 @@ public class MailVersion : AbstractExportObject
                         Name = "OriginalFileGlobalID",
                         Value = originalFileGlobalId
                     }
-                }, ObjectFilter.ByUid(d.Uid.Value));
+                }, ObjectFilter.ByUid(documentFileUid.Uid.Value));
             }
         }
 
@@ -202,7 +202,7 @@ public class MailVersion : AbstractExportObject
             else
             {
                 var version = GetReadOnlyObject("VERSION", Id);
-                ((ILoadable)version).LoadGeneric(GroupAttributes.ImportantAttributes, "STAMPS");
+                version.LoadGeneric(GroupAttributes.ImportantAttributes, "STAMPS");
                 // If the loaded entity has no STAMPS child, the child list cannot be read at all,
                 // so this throws rather than silently exporting no stamps.
                 if (version.Entity.GetChild("STAMPS") == null)
