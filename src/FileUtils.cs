@@ -18,18 +18,18 @@ namespace VALRETRA.Common.Helpers
         /// </summary>
         public static XDocument FindFile(IPacketFiles files, string name)
         {
-            var document = files.FileNames
+            var fileName = files.FileNames
                    .Select(Path.GetFileName)
                    .Where(e => !string.IsNullOrEmpty(e))
                    .Where(e => e.Equals(name, System.StringComparison.OrdinalIgnoreCase))
                    .FirstOrDefault();
 
-            if (string.IsNullOrEmpty(document))
+            if (string.IsNullOrEmpty(fileName))
             {
                 return null;
             }
 
-            using (System.IO.Stream stream = files.GetFileStream(document))
+            using (System.IO.Stream stream = files.GetFileStream(fileName))
             {
                 return XDocument.Load(stream);
             }
@@ -41,18 +41,18 @@ namespace VALRETRA.Common.Helpers
         /// </summary>
         public static XDocument FindUtf8File(IPacketFiles files, string name)
         {
-            var document = files.FileNames
+            var fileName = files.FileNames
                 .Select(Path.GetFileName)
                 .Where(e => !string.IsNullOrEmpty(e))
                 .Where(e => e.Equals(name, System.StringComparison.OrdinalIgnoreCase))
                 .FirstOrDefault();
 
-            if (string.IsNullOrEmpty(document))
+            if (string.IsNullOrEmpty(fileName))
             {
                 return null;
             }
 
-            using (System.IO.Stream stream = files.GetFileStream(document))
+            using (System.IO.Stream stream = files.GetFileStream(fileName))
             {
                 return XmlHelper.GetUtf8Xml(stream);
             }

@@ -77,7 +77,7 @@ namespace VALRETRA.Common.Helpers
             }
 
             // This warning always names JournalID, even when the value came from ContainerID.
-            log.Warn($"Для документа [{documentObject.EntityName}/{documentObject.Uid}] в файле описания в ссылочном поле с именем {"JournalID"} указано значение {journalId}, не являющееся {typeof(Guid)}");
+            log.Warn($"Для документа [{documentObject.EntityName}/{documentObject.Uid}] в файле описания в ссылочном поле с именем JournalID указано значение {journalId}, не являющееся {typeof(Guid)}");
 
         }
     }
