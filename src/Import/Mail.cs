@@ -335,17 +335,17 @@ namespace VALRETRA.Common.Helpers.Import
             updateOperation.SystemMembers.Add("UID", NewObjectUid);
 
             // These attributes are set only when the incoming object carries them.
-            var tmpAttr = GetRefAttribute("INSTRUCTIONSTATE");
-            if (tmpAttr != null)
-                updateOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
+            var reference = GetRefAttribute("INSTRUCTIONSTATE");
+            if (reference != null)
+                updateOperation.SystemMembers.Add(reference.Name, reference.Value);
 
-            tmpAttr = GetRefAttribute("INITIATOR");
-            if (tmpAttr != null)
-                updateOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
+            reference = GetRefAttribute("INITIATOR");
+            if (reference != null)
+                updateOperation.SystemMembers.Add(reference.Name, reference.Value);
 
-            tmpAttr = GetRefAttribute("CreatorRef");
-            if (tmpAttr != null)
-                updateOperation.SystemMembers.Add(tmpAttr.Name, tmpAttr.Value);
+            reference = GetRefAttribute("CreatorRef");
+            if (reference != null)
+                updateOperation.SystemMembers.Add(reference.Name, reference.Value);
 
             return updateOperation;
         }
