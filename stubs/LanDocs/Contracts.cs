@@ -234,8 +234,9 @@ namespace LanDocs.Common.Exchange.Script.Executor.Interfaces
         MethodResult CallMethod(string entityName, string methodName, Dictionary<string, object> parameters);
     }
 
-    public interface IDescriptionHelper : IDescriptionHelperReader
+    public interface IDescriptionHelper
     {
+        List<ExchangeObject> GetObjects(params ObjectFilter[] filters);
         XDocument Document { get; }
         IPacketFiles Files { get; }
 

@@ -45,11 +45,6 @@ namespace LanDocs.Common.Exchange.Script.Common
         public override string ToString() => $"{EntityName}/{Uid}";
     }
 
-    public interface IDescriptionHelperReader
-    {
-        List<ExchangeObject> GetObjects(params ObjectFilter[] filters);
-    }
-
     [Flags]
     public enum ObjectFlags
     {
